@@ -96,6 +96,7 @@ Portrait(new Rect(1255,60,630,855),profile);
 if(FeatureButton(new Rect(200,330,880,115),"SINGLE RACE",9)){series=3;presentation=1;Go("tracks");}
 if(FeatureButton(new Rect(200,495,880,115),"CAREER CHAMPIONSHIP",10)){presentation=1;Go("career");}
 if(data.race!=null&&data.race.profileId==profile.id&&!data.race.complete&&Button(new Rect(270,690,740,75),"CONTINUE SAVED RACE",true))ResumeRace();
+if(Button(new Rect(270,790,740,75),"FANTASY LEAGUE",true))Go("fantasy");
 if(IconButton(new Rect(1515,865,90,90),4,"Edit driver and livery",true))EditDriver(profile);
 if(BackButton("Back"))Go("profiles");SettingsShortcut("modes");}
 /// <summary>

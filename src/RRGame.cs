@@ -73,7 +73,7 @@ var oldColor=GUI.backgroundColor;GUI.backgroundColor=new Color(.7f,1,.25f);if(Ci
      /// Waiting one frame lets the screen change settle. If the player has already left the circuit
      /// screen, the build is skipped and the busy flag is cleared.
      /// </summary>
-     IEnumerator RenderCircuitPhoto(int id){circuitRendering=true;yield return null;if(screen!="tracks"){circuitRendering=false;yield break;}var simulation=RaceSimulation.New(id,3,3,profile,randomSeed:12345);world.Setup(simulation,profile);world.follow=false;var track=simulation.track;
+     IEnumerator RenderCircuitPhoto(int id){circuitRendering=true;yield return null;if(screen!="tracks"){circuitRendering=false;yield break;}var simulation=RaceSimulation.New(id,3,3,profile,seed:12345);world.Setup(simulation,profile);world.follow=false;var track=simulation.track;
 var min=track.points[0];var max=track.points[0];foreach(var p in track.points){min=Vector3.Min(min,p);max=Vector3.Max(max,p);}
 // This aspect matches the photo rect (1240x530) so ScaleToFit fills it.
 var camera=world.cameraMain;camera.orthographic=true;camera.aspect=1240f/530;camera.transform.rotation=Quaternion.Euler(48,8,0);var target=(min+max)*.5f;camera.transform.position=target-camera.transform.forward*500;

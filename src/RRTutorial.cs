@@ -192,8 +192,6 @@ namespace ZenneVik.RogueRacing
     int highlightCameraClip=-1;
     string deckCategory="All", presetName="";
     List<Decoration>decorations=new List<Decoration>();
-    [System.Serializable]public class Decoration{public int kind;public Vector3 position;public float angle;}
-    [System.Serializable]public class DecorationFile{public int track;public List<Decoration> items=new List<Decoration>();}
     string editingProfile="";
     readonly string[] suitNames={"Charcoal / Black","Purple / White","Blue / White","Red / Black"};
     public int debriefTurn=-1;

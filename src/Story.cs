@@ -250,6 +250,10 @@ namespace ZenneVik.RogueRacing
             var s=Ensure(p.run);if(s.resolved||s.outcome==""||(s.incident!=""&&s.incidentReply==""))return false;
             s.resolved=true;s.completedBreak=s.breakRace;if(s.breakRace==16)s.epilogueRead=true;return true;
         }
+        /// <summary>Before the travel spin: closes an evening that is fully answered, so the season loop moves on.</summary>
+        public static void ApplyLoop(Profile p){if(p.run!=null)Finish(p);}
+        /// <summary>After the spin: a pending evening gets its invitations.</summary>
+        public static void ApplyState(Profile p){if(Pending(p.run))Prepare(p);}
         public static string Ending(Profile p)
         {
             var s=Ensure(p.run);var driver=p.run.drivers.First(d=>d.id==p.id);
