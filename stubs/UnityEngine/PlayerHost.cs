@@ -12,12 +12,17 @@ namespace UnityEngine
         /// <summary>The project's settings: company, product, version and a 1920x1080 window.</summary>
         public static void Init()
         {
+            // A new start (a test's new session) begins with an empty scene and no pending quit or input.
+            foreach (var g in GameObject.all.ToArray()) Object.DestroyImmediate(g);
+            queue.Clear(); buttons = 0; Application.quitRequested = false; Application.exitCode = 0; Application.openedURLs.Clear();
             Application.companyName = "ZenneVik"; Application.productName = "Rogue Racing Unity"; Application.version = "0.1.13";
             Screen.Set(1920, 1080);
         }
         /// <summary>True once the game called Application.Quit; ExitCode is the code it gave.</summary>
         public static bool QuitRequested => Application.quitRequested;
         public static int ExitCode => Application.exitCode;
+        /// <summary>The URLs the game opened through Application.OpenURL.</summary>
+        public static IReadOnlyList<string> OpenedURLs => Application.openedURLs;
         public static void BeforeSceneLoad() => Behaviours.RunInitializeMethods(RuntimeInitializeLoadType.BeforeSceneLoad);
         public static void AfterSceneLoad() => Behaviours.RunInitializeMethods(RuntimeInitializeLoadType.AfterSceneLoad);
 

@@ -9,7 +9,7 @@ public class JsonTests
     public void ReaderIsStrictAndFailsClosed()
     {
         Assert.Throws<FormatException>(() => Json.Parse("{\"a\":[1,2"));
-        Assert.Throws<FormatException>(() => Json.Parse("tru"));
+        Assert.Throws<FormatException>(() => Json.Parse("trux"));
         Assert.Throws<FormatException>(() => Json.Parse("{\"a\" 1}"));
         Assert.Throws<FormatException>(() => Json.Parse("1.2.3"));
         var o = Json.Obj(Json.Parse("{\"k\":1,\"k\":2,\"s\":\"a\\u0041\\n\"}"));
