@@ -27,7 +27,8 @@ public class PlayerSession
     public string[] Screen() => GUI.ScreenRecord.Select(i => i.ToString()).ToArray();
 
     static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
-    void Click(float x, float y, int button) { PlayerHost.MouseDown(x, y, button); Frames(1); PlayerHost.MouseUp(x, y, button); Frames(1); }
+    /// <summary>As a hand does, the pointer reaches the point (one frame) before it presses there.</summary>
+    void Click(float x, float y, int button) { PlayerHost.Move(x, y); Frames(1); PlayerHost.MouseDown(x, y, button); Frames(1); PlayerHost.MouseUp(x, y, button); Frames(1); }
 
     /// <summary>Runs one command line (at least one frame) and returns what it prints.</summary>
     public string Run(string line)
