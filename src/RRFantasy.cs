@@ -14,7 +14,7 @@ namespace ZenneVik.RogueRacing
 /// <summary>Client of the fantasy league service at $RR_LEAGUE_URL: sign-in, the team's lineup and boost, weekend lock, standings and history. Requests run as tasks polled by coroutines, so no frame waits; without the setting the league is offline.</summary>
 public class RRFantasy:MonoBehaviour{
  static readonly HttpClient http=new HttpClient{Timeout=TimeSpan.FromSeconds(15)};
- static readonly string url=(Environment.GetEnvironmentVariable("RR_LEAGUE_URL")??"").TrimEnd('/');
+ static string url=>(Environment.GetEnvironmentVariable("RR_LEAGUE_URL")??"").TrimEnd('/');
  public string token="",notice="",teamName="",boost="";
  public bool busy,constructors,created,editing,locked;
  public List<string> drivers=new List<string>(),teams=new List<string>();

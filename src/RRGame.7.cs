@@ -99,7 +99,7 @@ Vector2 ClampTable(Vector2 at)=>new Vector2(Mathf.Clamp(at.x,tableSurface.x,tabl
 /// The deck table: cards not in the deck lie loose on the table. A loose card is dragged around
 /// and joins the deck when dropped on it or clicked without moving. Clicking the deck opens it;
 /// a card taken from the open deck goes back on the table where it is released. Nothing is
-/// committed before SAVE DECK.
+/// committed before SAVE DECK; RESET TO BASE DECK lays out the base deck again.
 /// </summary>
 void TableDeckUI(){BeginTableDeck();Background("deck-workbench-background");var e=Event.current;bool Down()=>e.type==EventType.MouseDown&&e.button==0;
 Text(new Rect(45,40,1390,60),"BUILD YOUR DECK",38,null,true);
@@ -112,8 +112,9 @@ else if(Down()){if(tableDeckSpot.Contains(virtualMouse)){deckPickedUp=true;e.Use
 if(movingFromDeck!="")CardFace(new Rect(virtualMouse.x-tableDragOffset.x,virtualMouse.y-tableDragOffset.y,TableCardW,TableCardH),movingFromDeck,true,true,false);
 if(tableDragging&&e.type==EventType.MouseDrag&&movingLoose!=null)movingLoose.at=ClampTable(virtualMouse-tableDragOffset);
 if(tableDragging&&e.type==EventType.MouseUp){if(movingLoose!=null&&(tableDeckSpot.Contains(virtualMouse)||(virtualMouse-tableDragStart).magnitude<6)&&!TableAdd(movingLoose.name))notice="No more copies of that card fit in the deck.";if(movingFromDeck!=""&&!tableDeckSpot.Contains(virtualMouse))TableRemove(movingFromDeck,virtualMouse-tableDragOffset);movingLoose=null;movingFromDeck="";tableDragging=false;e.Use();}
-Text(new Rect(45,890,1390,34),"Drag a card onto your deck, or click it · Click the deck to open it and take cards out",19,null,true);
+Text(new Rect(45,890,1390,34),"Drag a card onto your deck, or click it · Click the deck to open it and take cards out · A deck holds 5 to 40 cards",19,null,true);
 if(BackButton("Back")){editingCareer=false;Go(deckBack);}
+if(Button(new Rect(1480,790,360,60),"RESET TO BASE DECK",true))editDeck=Catalog.PlayerStarter;
 if(Button(new Rect(1480,700,360,70),"SAVE DECK  →",editDeck.Count>=5&&editDeck.Count<=40)){if(SaveTableDeck()){editingCareer=false;Go(deckBack);}else notice="You do not own those card copies.";}}
 /// <summary>
 /// Draw state for the display checkboxes; changed is set when any row is toggled.
@@ -133,10 +134,10 @@ static float hz(Vector2 p,Vector2 a,Vector2 b){var e=b-a;return (p-a-e*Mathf.Cla
 /// </summary>
 public bool Save(){if(Store.Write("players.json",data))return true;modal="SAVE FAILED";return false;}
 /// <summary>
-/// A track-studio test drive (negative track) saves into testRace so the normal saved race is
-/// left alone.
+/// A track-studio test drive (track -1) saves into testRace so the normal saved race is left
+/// alone; the tutorial (track -2) saves as the normal race.
 /// </summary>
-public void SaveRace(){if(sim==null)return;if(sim.state.track<0)data.testRace=sim.state;else data.race=sim.state;Save();}
+public void SaveRace(){if(sim==null)return;if(sim.state.track==-1)data.testRace=sim.state;else data.race=sim.state;Save();}
 /// <summary>
 /// A career race runs the next scheduled circuit, otherwise trackId. The release flow is always
 /// turn-based (series 3). save=false keeps the start in memory only.

@@ -95,7 +95,7 @@ yield return new WaitForEndOfFrame();if(screen=="tracks"){var renderTarget=new R
 /// The globe spins after the screen change so that it draws on the new screen. The story state is
 /// applied and saved only when the spin has finished.
 /// </summary>
-public IEnumerator CareerAdvanceTransition(){if(world!=null)world.Clear();RRStory.ApplyLoop(profile);Save();Go(profile.run.ended?"career":"travel");if(globe!=null)yield return null;yield return globe.Spin(35);RRStory.ApplyState(profile);Save();busy=false;}
+public IEnumerator CareerAdvanceTransition(){if(world!=null)world.Clear();RRStory.ApplyLoop(profile);Save();Go(profile.run.ended?"career":"travel");if(globe==null)yield return null;yield return globe.Spin(35);RRStory.ApplyState(profile);Save();busy=false;}
 
 /// <summary>
 /// GUI y grows downward while screen y grows upward, so y is flipped before the offset is removed

@@ -1,0 +1,124 @@
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+using ZenneVik.RogueRacing;
+
+/// <summary>Issue 8: a quick race from the garage to its highlights, and the rules it rests on.</summary>
+public class QuickRaceTests
+{
+    /// <summary>A new driver made on ENTER GARAGE, left in the garage.</summary>
+    static PlayerSession Garage()
+    {
+        var s = Game.Start();
+        foreach (var c in new[] { "press ENTER GARAGE", "press CREATE NEW DRIVER", "click 330 635", "type Ada", "press CREATE DRIVER", "press SKIP FOR NOW" }) s.Run(c);
+        Assert.Equal("modes", Game.RR.screen); return s;
+    }
+    /// <summary>The cockpit HUD draws its text glyph by glyph along the halo.</summary>
+    static string Halo(PlayerSession s) => string.Concat(s.Screen().Where(l => l.StartsWith("label") && l.Length - l.IndexOf('"') == 3).Select(l => l[l.Length - 2]));
+    /// <summary>GO, then the 1.25 s move (time runs 25× so it takes three frames).</summary>
+    static void Go(PlayerSession s, int frames = 3) { Assert.StartsWith("pressed", s.Run("press GO")); s.Frames(frames); Assert.False(Game.RR.busy); }
+    static string Saved(RRGame g) => File.ReadAllText(Store.PathFor("players.json"));
+
+    [Fact]
+    public void QuickRaceFromTheGarageToTheHighlights()
+    {
+        var s = Garage(); s.Run("press SINGLE RACE");
+        Assert.True(s.Shows("SELECT CIRCUIT") && s.Shows("Cape Meridian") && s.Shows("PREPARING CIRCUIT") && s.Shows("3 LAPS"));
+        s.Frames(4); Assert.False(s.Shows("PREPARING CIRCUIT"));
+        Assert.StartsWith("pressed", s.Run("press START RACE"));
+        var g = Game.RR; var me = g.sim.state.racers[0]; s.Frames(2);
+        var halo = Halo(s); Assert.Contains("CORNER · ", halo); Assert.Contains("LAP 1 / 3", halo); Assert.Contains("TURN 1", halo);
+        Assert.True(s.Shows("REFRESH") && s.Shows("PIT") && s.Shows("\"GO\""));
+        Time.timeScale = 25;
+        try
+        {
+            for (int turn = 0; turn < 200 && me.finished == 0; turn++) { g.sim.PlanAI(me); Go(s); }
+            Assert.True(me.finished > 0);
+            int hand = me.hand.Count; s.Run("click 760 820"); Assert.Equal(-1, g.selectedCard); Assert.Equal(hand, me.hand.Count);
+            Assert.StartsWith("pressed", s.Run("press SKIP TO RESULTS")); s.Frames(200);
+            Assert.Equal("RACE RESULTS", g.modal); Assert.True(g.sim.state.complete);
+            Assert.True(s.Shows("RACE DEBRIEF") && s.Shows("CLASSIFICATION") && s.Shows("ADA · TELEMETRY") && s.Shows("SPEED BY DISTANCE"));
+            string race = JsonUtility.ToJson(g.sim.state);
+            Assert.StartsWith("pressed", s.Run("press WATCH HIGHLIGHTS"));
+            Assert.Equal("highlights", g.screen); Assert.True(s.Shows("RACE HIGHLIGHTS") && s.Shows("The field heads into the opening corners."));
+            s.Run("key Space"); Assert.True(s.Shows("PLAY"));
+            s.Run("press SUBTITLES ON"); Assert.True(s.Shows("SUBTITLES OFF"));
+            s.Run("key Escape"); Assert.Equal("RACE RESULTS", g.modal); Assert.True(s.Shows("RACE DEBRIEF"));
+            Assert.Equal(race, JsonUtility.ToJson(g.sim.state));
+        }
+        finally { Time.timeScale = 1; }
+    }
+
+    [Fact]
+    public void WheelRaisesThenPlaysRefreshesOnceAndGoResolvesOneTurn()
+    {
+        var s = Garage(); var g = Game.RR; g.StartRace(); s.Frames(2);
+        var me = g.sim.state.racers[0]; me.hand = new System.Collections.Generic.List<string> { "Accelerate 20", "Brake 20", "Grip", "Charge 1", "Fuel" }; me.energy = 3;
+        s.Run("click 760 820"); Assert.Equal(0, g.selectedCard); Assert.Equal(5, me.hand.Count);
+        s.Run("click 760 620"); Assert.Equal(-1, g.selectedCard); Assert.Equal(4, me.hand.Count);
+        s.Run("rclick 810 820"); Assert.Equal(0, me.lockIndex); Assert.True(s.Shows("Brake 20 · KEEP"));
+        Assert.StartsWith("pressed", s.Run("press REFRESH")); Assert.Equal("Brake 20", me.hand[0]); Assert.Equal(2, me.energy);
+        var hand = me.hand.ToList(); s.Run("key F"); Assert.Equal(hand, me.hand); Assert.Equal(2, me.energy);
+        s.Run("press PIT"); Assert.True(me.pitArmed && s.Shows("PIT ARMED"));
+        int turn = g.sim.state.turn; float pos = me.pos;
+        s.Run("press GO"); Assert.Equal(turn + 1, g.sim.state.turn); Assert.True(me.pos > pos && g.busy);
+        s.Run("press GO"); Assert.Equal(turn + 1, g.sim.state.turn);
+        s.Frames(80); Assert.False(g.busy); s.Run("key F"); Assert.NotEqual(hand, me.hand);
+        me.hand[0] = "Second Wind"; s.Run("click 760 820"); s.Run("click 760 620"); Assert.Equal("Requires zero battery", g.notice);
+    }
+
+    [Fact]
+    public void PauseSavesNothingAndSaveResumeKeepsTheRace()
+    {
+        var s = Garage(); var g = Game.RR; g.StartRace(); s.Frames(2); Go(s, 80); Assert.Equal(2, g.sim.state.turn);
+        s.Run("key Escape"); Assert.True(g.paused && s.Shows("RACE PAUSED"));
+        string before = Saved(g); s.Frames(700); Assert.Equal(before, Saved(g));
+        s.Run("press DISPLAY SETTINGS"); Assert.True(s.Shows("RACE DISPLAY SETTINGS")); s.Run("press RETURN TO RACE"); Assert.False(g.paused);
+        s.Run("key Escape"); var me = g.sim.state.racers[0]; int turn = g.sim.state.turn; var hand = string.Join(",", me.hand);
+        Assert.StartsWith("pressed", s.Run("press SAVE & GARAGE")); Assert.Equal("modes", g.screen);
+        Assert.StartsWith("pressed", s.Run("press CONTINUE SAVED RACE")); s.Frames(2);
+        Assert.Equal("race", g.screen); Assert.Equal(turn, g.sim.state.turn); Assert.Equal(hand, string.Join(",", g.sim.state.racers[0].hand));
+        Go(s, 80); s.Run("key Escape");
+        Assert.StartsWith("pressed", s.Run("press EXIT TO MAIN MENU WITHOUT SAVING")); Assert.Equal("title", g.screen);
+        Assert.Equal(turn, g.data.race.turn);
+    }
+
+    [Fact]
+    public void TestDriveSavesIntoTestRaceAndLeavesTheRaceAlone()
+    {
+        var s = Garage(); var g = Game.RR; g.StartRace(); string race = JsonUtility.ToJson(g.data.race);
+        s.Run("key Escape"); s.Run("press SAVE & GARAGE"); g.Go("hex"); s.Frames(1); s.Run("press EXAMPLE LOOP");
+        Assert.StartsWith("pressed", s.Run("press TEST DRIVE LOOP")); Assert.Equal("race", g.screen);
+        g.SaveRace(); Assert.Same(g.sim.state, g.data.testRace); Assert.True(g.data.testRace.track < 0);
+        var saved = Store.Read<PlayerData>("players.json"); Assert.Equal(race, JsonUtility.ToJson(saved.race)); Assert.NotNull(saved.testRace);
+    }
+
+    [Fact]
+    public void FinishLayoutKeepsThreePodiumsBesideThePitLaneClearOfTheRoad()
+    {
+        Catalog.Load();
+        foreach (var track in Catalog.Tracks.Take(4))
+        {
+            var layout = RRFinishLayout.Build(track); var side = track.PitSideDirection;
+            Assert.Equal(9, Vector3.Distance(layout.podium[0], layout.podium[1]), 2);
+            Assert.Equal(9, Vector3.Distance(layout.podium[1], layout.podium[2]), 2);
+            for (int k = 0; k < 3; k++) Assert.True(Vector3.Dot(layout.podium[k] - layout.approaches[k][0], side) >= 4.5f - .01f);
+            var road = Enumerable.Range(0, 400).Select(i => track.At(i * track.lap / 400)).ToList();
+            Assert.DoesNotContain(layout.podium, p => road.Any(q => new Vector2(p.x - q.x, p.z - q.z).magnitude < 4.5f));
+        }
+    }
+
+    [Fact]
+    public void AIPlansRunAQuickRaceToItsFinish()
+    {
+        var profile = CareerRules.NewProfile("Ada");
+        var sim = RaceSimulation.New(Catalog.Tracks[2].id, 3, 3, profile, seed: 7);
+        Assert.Equal(12, sim.state.racers.Count); Assert.Equal(profile.id, sim.state.racers[0].id);
+        for (int turn = 1; turn < 400 && !sim.Complete; turn++) { sim.PlanAI(sim.state.racers[0]); sim.Step(); Assert.Equal(turn + 1, sim.state.turn); }
+        Assert.True(sim.Complete && sim.state.complete);
+        var results = sim.Results(); Assert.Equal(12, results.Count);
+        Assert.True(results.Where(r => !r.dnf).Select(r => r.finishTick).SequenceEqual(results.Where(r => !r.dnf).Select(r => r.finishTick).OrderBy(t => t)));
+        Assert.Contains(results, r => !r.dnf);
+    }
+}

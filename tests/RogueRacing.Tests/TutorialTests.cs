@@ -1,0 +1,58 @@
+using Xunit;
+using ZenneVik.RogueRacing;
+
+public class TutorialTests
+{
+    /// <summary>Creates a driver on the create screen, which offers the tutorial.</summary>
+    internal static PlayerSession NewDriver()
+    {
+        var s = Game.Start();
+        s.Run("press ENTER GARAGE"); s.Run("press CREATE NEW DRIVER"); s.Run("click 330 635"); s.Run("type Ana"); s.Run("press CREATE DRIVER");
+        Assert.Equal("tutorial-offer", Game.RR.screen);
+        return s;
+    }
+
+    [Fact]
+    public void NewDriverPlaysTheGuidedLapsToTutorialComplete()
+    {
+        var s = NewDriver();
+        s.Run("press START TUTORIAL");
+        Assert.Equal("Rookie Training Circuit", Game.RR.sim.track.name);
+        Assert.Equal(3, Game.RR.sim.track.laps);
+        var t = Game.RR.sim.state.training;
+        s.Run("press UNDERSTOOD");
+        // GO is held back until the lesson's card is played.
+        s.Run("press GO"); s.Run("wait 76");
+        Assert.Equal(1, Game.RR.sim.state.turn);
+        int pits = 0; bool crashed = false, recovered = false;
+        for (int i = 0; i < 300 && !s.Shows("TUTORIAL COMPLETE"); i++)
+        {
+            if (s.Shows("TRAINING BRIEFING"))
+            {
+                if (t.briefing == "pit") pits++; crashed |= t.briefing == "crash"; recovered |= t.briefing == "recovery";
+                s.Run("press UNDERSTOOD");
+            }
+            else if (t.required != "" && !t.cardDone) { s.Run("press " + t.required); s.Run("press " + t.required); }
+            else { s.Run("press GO"); s.Run("wait 76"); }
+        }
+        Assert.True(s.Shows("TUTORIAL COMPLETE"));
+        Assert.True(pits == 2 && crashed && recovered);
+        Assert.Equal(RRTraining.Cards.Length, t.lesson);
+        Assert.Equal(1, Game.RR.presentation); // the last lap is driven from the cockpit
+        Assert.True(Game.RR.profile.tutorialComplete);
+        s.Run("press CONTINUE TO GARAGE");
+        Assert.Equal("modes", Game.RR.screen);
+    }
+
+    [Fact]
+    public void SkipGoesToTheGarageAndSettingsReplaysTheTutorial()
+    {
+        var s = NewDriver();
+        s.Run("press SKIP FOR NOW");
+        Assert.True(s.Shows("DRIVER GARAGE"));
+        Assert.True(Store.Read<PlayerData>("players.json").profiles[0].tutorialSkipped);
+        s.Run("press Settings"); s.Run("press GAMEPLAY"); s.Run("wait 30"); s.Run("press REPLAY TUTORIAL");
+        Assert.Equal("race", Game.RR.screen);
+        Assert.True(s.Shows("Welcome to your three-lap training race."));
+    }
+}
