@@ -43,7 +43,7 @@ public class DeckTests
         var four = me.deck.Take(4).ToList();
         Assert.False(CareerRules.SetDeck(me, four)); Assert.False(CareerRules.SetDeck(me, Enumerable.Repeat("Grip", 5).ToList()));
         s.Run("click 535 997"); rr.editDeck = four; s.Run("wait 1");
-        Assert.StartsWith("press: no enabled control", s.Run("press SAVE DECK")); Assert.False(rr.SaveTableDeck());
+        Assert.StartsWith("press: no enabled control", s.Run("press SAVE DECK")); Assert.True(s.Shows("A deck holds 5 to 40 cards")); Assert.False(rr.SaveTableDeck());
         // Quick decks: more copies than the discoveries allow are refused.
         s.Run("press Back"); s.Run("press Back"); rr.BeginTableForVerification(); s.Run("wait 1");
         rr.editDeck = Enumerable.Repeat("Pit Preparation", 4).Concat(rr.editDeck).ToList(); s.Run("wait 1"); s.Run("press SAVE DECK");
