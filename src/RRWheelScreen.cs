@@ -144,7 +144,7 @@ public class RRWheelScreen : MonoBehaviour {
 	}
 	/// <summary>Records the keys where they show on screen (text only, no drawing of their own), disabled while input is refused.</summary>
 	void OnGUI() {
-		if(game == null || Event.current.type != EventType.Repaint || !assembly.gameObject.activeSelf || !SafeWheelProjection()) return;
+		if(game == null || Event.current.type != EventType.Repaint || !assembly.gameObject.activeSelf || !Shown() || !SafeWheelProjection()) return;
 		var player = game.sim.state.racers[0]; int n = player.hand.Count;
 		var matrix = GUI.matrix; GUI.matrix = Matrix4x4.identity; bool was = GUI.enabled; GUI.enabled = Player != null;
 		for(int i = 0; i < n; i++) {
