@@ -26,7 +26,6 @@ namespace UnityEngine
         }
         public void StopCoroutine(Coroutine c) { if (c != null) c.done = true; }
         public void StopCoroutine(IEnumerator e) { foreach (var c in Behaviours.routines) if (c.owner == this && c.root == e) c.done = true; }
-        public void StopAllCoroutines() => Behaviours.StopAll(this);
     }
 
     public class YieldInstruction { }
@@ -39,7 +38,7 @@ namespace UnityEngine
     public sealed class WaitForSeconds : YieldInstruction { internal float s; public WaitForSeconds(float seconds) { s = seconds; } }
     public class WaitForSecondsRealtime : YieldInstruction { public float waitTime { get; set; } public WaitForSecondsRealtime(float time) { waitTime = time; } }
     /// <summary>Done at once (the stand-in loads synchronously); a coroutine yielding it resumes next frame.</summary>
-    public class AsyncOperation : YieldInstruction { public bool isDone => true; public float progress => 1; }
+    public class AsyncOperation : YieldInstruction { }
 
     /// <summary>The scheduler the host drives each frame: messages by reflection (private ones too), coroutines, deferred destroy.</summary>
     internal static class Behaviours
@@ -184,7 +183,7 @@ namespace UnityEngine
         }
     }
 
-    public enum RuntimeInitializeLoadType { AfterSceneLoad = 0, BeforeSceneLoad = 1, AfterAssembliesLoaded = 2, BeforeSplashScreen = 3, SubsystemRegistration = 4 }
+    public enum RuntimeInitializeLoadType { AfterSceneLoad = 0, BeforeSceneLoad = 1 }
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class RuntimeInitializeOnLoadMethodAttribute : Attribute
     {

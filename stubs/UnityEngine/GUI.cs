@@ -6,8 +6,8 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum TextAnchor { UpperLeft, UpperCenter, MiddleLeft, MiddleCenter }
+    public enum FontStyle { Normal, Bold }
     public enum TextClipping { Overflow, Clip }
     public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
 
@@ -78,9 +78,7 @@ namespace UnityEngine
         public GUIStyle label = new GUIStyle { wordWrap = true, normal = { textColor = new Color(.9f, .9f, .9f) } },
             box = new GUIStyle { wordWrap = true, alignment = TextAnchor.UpperCenter, padding = new RectOffset(4, 4, 4, 4), normal = { textColor = new Color(.8f, .8f, .8f) } },
             button = new GUIStyle { alignment = TextAnchor.MiddleCenter, padding = new RectOffset(6, 6, 3, 3), normal = { textColor = new Color(.9f, .9f, .9f) } },
-            toggle = new GUIStyle { padding = new RectOffset(15, 0, 3, 0), normal = { textColor = new Color(.9f, .9f, .9f) } },
-            textField = new GUIStyle { padding = new RectOffset(3, 3, 3, 3), normal = { textColor = new Color(.8f, .8f, .8f) } },
-            textArea = new GUIStyle { wordWrap = true, padding = new RectOffset(3, 3, 3, 3), normal = { textColor = new Color(.8f, .8f, .8f) } };
+            toggle = new GUIStyle { padding = new RectOffset(15, 0, 3, 0), normal = { textColor = new Color(.9f, .9f, .9f) } };
     }
 
     public static class GUI
@@ -95,8 +93,6 @@ namespace UnityEngine
         static readonly List<Clip> clips = new List<Clip> { new Clip { rect = new Rect(0, 0, 1920, 1080) } };
         static List<Item> drawing = new List<Item>(), screen = new List<Item>();
         static int ids, hot, focus;
-        static string nextName, focusName;
-        static readonly Dictionary<int, string> names = new Dictionary<int, string>();
 
         public static GUISkin skin = new GUISkin();
         public static Matrix4x4 matrix = Matrix4x4.identity;
@@ -115,7 +111,7 @@ namespace UnityEngine
         {
             clips.Clear(); clips.Add(new Clip { rect = new Rect(0, 0, Screen.width, Screen.height) });
             matrix = Matrix4x4.identity; color = contentColor = backgroundColor = Color.white; enabled = true; changed = false; tooltip = "";
-            ids = 0; nextName = null; names.Clear();
+            ids = 0;
             if (Event.current.type == EventType.Repaint) drawing = new List<Item>();
         }
         /// <summary>Ends the Repaint pass: what it recorded becomes the screen.</summary>
@@ -153,7 +149,7 @@ namespace UnityEngine
         }
         static string Text(GUIContent c) => c.text != "" ? c.text : c.tooltip;
         static void Tip(Rect r, GUIContent c) { if (c.tooltip != "" && r.Contains(Event.current.mousePosition)) tooltip = c.tooltip; }
-        static int Id() { int id = ++ids; if (nextName != null) { names[id] = nextName; nextName = null; } return id; }
+        static int Id() => ++ids;
 
         /// <summary>A left press on the control makes it hot; true when the release lands on it again.</summary>
         static bool Click(Rect r, int id)
@@ -179,7 +175,7 @@ namespace UnityEngine
             int id = Id(); Draw("toggle", r, text + (value ? " [on]" : " [off]"));
             if (!Click(r, id)) return value; changed = true; return !value;
         }
-        public static void DrawTexture(Rect r, Texture image, ScaleMode mode = ScaleMode.StretchToFill, bool alphaBlend = true, float imageAspect = 0) { if (image != null) Draw("texture", r, image.name); }
+        public static void DrawTexture(Rect r, Texture image, ScaleMode mode = ScaleMode.StretchToFill, bool alphaBlend = true) { if (image != null) Draw("texture", r, image.name); }
         public static void DrawTextureWithTexCoords(Rect r, Texture image, Rect texCoords, bool alphaBlend = true) { if (image != null) Draw("texture", r, image.name); }
 
         public static string TextField(Rect r, string text, int maxLength = -1) => Edit("textfield", r, text, maxLength, false, text);
@@ -190,7 +186,6 @@ namespace UnityEngine
         static string Edit(string kind, Rect r, string text, int maxLength, bool multiline, string shown)
         {
             int id = Id(); var e = Event.current; text = text ?? "";
-            if (focusName != null && names.TryGetValue(id, out var n) && n == focusName) { focus = id; focusName = null; }
             Draw(kind, r, shown);
             if (e.type == EventType.MouseDown && enabled && r.Contains(e.mousePosition)) { focus = id; e.Use(); }
             else if (e.type == EventType.KeyDown && focus == id && enabled)
@@ -204,7 +199,6 @@ namespace UnityEngine
         }
 
         public static float HorizontalSlider(Rect r, float value, float left, float right) => Slide(r, value, left, right, true);
-        public static float VerticalSlider(Rect r, float value, float top, float bottom) => Slide(r, value, top, bottom, false);
         /// <summary>A press on the slider makes it hot and sets the value under the pointer; dragging moves it until release.</summary>
         static float Slide(Rect r, float value, float a, float b, bool horizontal)
         {
@@ -229,15 +223,9 @@ namespace UnityEngine
             return scroll;
         }
         public static void EndScrollView() => Pop();
-        public static void EndScrollView(bool handleScrollWheel) => Pop();
         public static void BeginGroup(Rect position) => Push(position, position.position);
         public static void EndGroup() => Pop();
         static void Push(Rect clip, Vector2 offset) => clips.Add(new Clip { origin = Top.origin + offset, rect = Intersect(ToScreen(clip), Top.rect), inner = true });
         static void Pop() { if (clips.Count > 1) clips.RemoveAt(clips.Count - 1); }
-
-        public static void SetNextControlName(string name) => nextName = name;
-        /// <summary>Gives keyboard focus to the named control when it is next drawn.</summary>
-        public static void FocusControl(string name) => focusName = name;
-        public static string GetNameOfFocusedControl() => names.TryGetValue(focus, out var n) ? n : "";
     }
 }

@@ -54,7 +54,6 @@ namespace UnityEngine
         public static bool GetMouseButton(int b) => GetKey(KeyCode.Mouse0 + b);
         public static bool GetMouseButtonDown(int b) => GetKeyDown(KeyCode.Mouse0 + b);
         public static bool GetMouseButtonUp(int b) => GetKeyUp(KeyCode.Mouse0 + b);
-        public static bool anyKeyDown => down.Count > 0;
         public static string inputString { get; private set; } = "";
         /// <summary>Window pixels, bottom-left origin.</summary>
         public static Vector3 mousePosition => new Vector3(at.x, Screen.height - at.y, 0);
@@ -74,7 +73,6 @@ namespace UnityEngine
         public static int height => h;
         public static FullScreenMode fullScreenMode = FullScreenMode.Windowed;
         public static bool fullScreen { get => fullScreenMode != FullScreenMode.Windowed; set => fullScreenMode = value ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed; }
-        public static Resolution currentResolution => new Resolution { width = Display.main.systemWidth, height = Display.main.systemHeight };
         /// <summary>The new size takes effect from the next frame.</summary>
         public static void SetResolution(int width, int height, FullScreenMode mode) { nextW = width; nextH = height; fullScreenMode = mode; }
         public static void SetResolution(int width, int height, bool fullscreen) => SetResolution(width, height, fullscreen ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed);

@@ -92,7 +92,6 @@ namespace UnityEngine
         public static T FromJson<T>(string json) => (T)FromJson(json, typeof(T));
         public static object FromJson(string json, Type type) => string.IsNullOrWhiteSpace(json) ? null : Parse(json, type, null);
         /// <summary>Reads the JSON's fields into an existing object; fields the JSON lacks keep their values.</summary>
-        public static void FromJsonOverwrite(string json, object target) { if (!string.IsNullOrWhiteSpace(json)) Parse(json, target.GetType(), target); }
         static object Parse(string json, Type t, object into)
         {
             JsonDocument doc;

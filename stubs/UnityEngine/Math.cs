@@ -101,13 +101,7 @@ namespace UnityEngine
             for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) { float s = 0; for (int k = 0; k < 4; k++) s += a[r, k] * b[k, c]; m[r, c] = s; }
             return m;
         }
-        public Vector3 MultiplyPoint(Vector3 p)
-        {
-            float px = m00 * p.x + m01 * p.y + m02 * p.z + m03, py = m10 * p.x + m11 * p.y + m12 * p.z + m13, pz = m20 * p.x + m21 * p.y + m22 * p.z + m23, pw = m30 * p.x + m31 * p.y + m32 * p.z + m33;
-            return pw != 0 && pw != 1 ? new Vector3(px / pw, py / pw, pz / pw) : new Vector3(px, py, pz);
-        }
         public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(m00 * p.x + m01 * p.y + m02 * p.z + m03, m10 * p.x + m11 * p.y + m12 * p.z + m13, m20 * p.x + m21 * p.y + m22 * p.z + m23);
-        public Vector3 MultiplyVector(Vector3 p) => new Vector3(m00 * p.x + m01 * p.y + m02 * p.z, m10 * p.x + m11 * p.y + m12 * p.z, m20 * p.x + m21 * p.y + m22 * p.z);
         /// <summary>General inverse by Gauss-Jordan elimination (zero matrix when singular).</summary>
         public Matrix4x4 inverse
         {
@@ -173,12 +167,11 @@ namespace UnityEngine
             if (Math.Abs(vd) < 1e-6f) { enter = 0; return false; }
             enter = nd / vd; return enter > 0;
         }
-        public float GetDistanceToPoint(Vector3 p) => Vector3.Dot(normal, p) + distance;
     }
 
     public static class Mathf
     {
-        public const float PI = (float)Math.PI, Deg2Rad = PI / 180f, Rad2Deg = 180f / PI, Infinity = float.PositiveInfinity, Epsilon = float.Epsilon;
+        public const float PI = (float)Math.PI, Deg2Rad = PI / 180f, Rad2Deg = 180f / PI, Epsilon = float.Epsilon;
         public static float Sin(float f) => (float)Math.Sin(f);
         public static float Cos(float f) => (float)Math.Cos(f);
         public static float Tan(float f) => (float)Math.Tan(f);

@@ -15,7 +15,6 @@ namespace UnityEngine
         internal bool destroyed;
         string _name = "";
         public virtual string name { get => _name; set => _name = value ?? ""; }
-        public int GetInstanceID() => id;
         public static bool operator ==(Object a, Object b) { bool an = a is null || a.destroyed, bn = b is null || b.destroyed; return an || bn ? an && bn : ReferenceEquals(a, b); }
         public static bool operator !=(Object a, Object b) => !(a == b);
         public static implicit operator bool(Object o) => !(o is null) && !o.destroyed;
@@ -55,8 +54,8 @@ namespace UnityEngine
         }
     }
 
-    public enum FindObjectsSortMode { None, InstanceID }
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum FindObjectsSortMode { None }
+    public enum PrimitiveType { Cube, Quad }
     public enum Space { World, Self }
 
     /// <summary>A scene node: name, active flag, layer, tag, a Transform and its components.</summary>
@@ -191,8 +190,6 @@ namespace UnityEngine
         public Vector3 localScale { get => ls; set => ls = value; }
         public Transform parent { get => _parent; set => SetParent(value, true); }
         public Transform root { get { var t = this; while (t._parent != null) t = t._parent; return t; } }
-        public int childCount => children.Count;
-        public Transform GetChild(int i) => children[i];
         public int GetSiblingIndex() => _parent == null ? 0 : _parent.children.IndexOf(this);
         public Matrix4x4 localToWorldMatrix { get { var m = Matrix4x4.TRS(lp, lr, ls); return _parent == null ? m : _parent.localToWorldMatrix * m; } }
         public Vector3 position { get => _parent == null ? lp : _parent.TransformPoint(lp); set => lp = _parent == null ? value : _parent.InverseTransformPoint(value); }

@@ -10,16 +10,16 @@ using UnityEngine.Rendering;
 namespace UnityEngine.Rendering
 {
     public enum IndexFormat { UInt16, UInt32 }
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On }
     public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
 }
 
 namespace UnityEngine
 {
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3 }
+    public enum TextureWrapMode { Repeat, Clamp }
+    public enum FilterMode { Point, Bilinear }
+    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4 }
     public enum LightType { Spot, Directional, Point, Area }
     public enum LightShadows { None, Hard, Soft }
     public enum ShadowQuality { Disable, HardOnly, All }
@@ -39,10 +39,7 @@ namespace UnityEngine
         float? _aspect;
         /// <summary>Width over height of the pixel rect unless assigned.</summary>
         public float aspect { get { var r = pixelRect; return _aspect ?? (r.height > 0 ? r.width / r.height : 1); } set => _aspect = value; }
-        public void ResetAspect() => _aspect = null;
         public Rect pixelRect { get { float w = targetTexture != null ? targetTexture.width : Screen.width, h = targetTexture != null ? targetTexture.height : Screen.height; return new Rect(rect.x * w, rect.y * h, rect.width * w, rect.height * h); } }
-        public int pixelWidth => (int)pixelRect.width;
-        public int pixelHeight => (int)pixelRect.height;
         public void Render() { }
         /// <summary>0..1 across the view (bottom-left origin), z = eye depth in world units.</summary>
         public Vector3 WorldToViewportPoint(Vector3 p)
@@ -79,7 +76,6 @@ namespace UnityEngine
         readonly Dictionary<int, int[]> subs = new Dictionary<int, int[]>();
         public Mesh() { }
         public Vector3[] vertices { get => (Vector3[])v.Clone(); set { v = (Vector3[])value.Clone(); RecalculateBounds(); } }
-        public int vertexCount => v.Length;
         public void SetVertices(List<Vector3> list) => vertices = list.ToArray();
         public void SetUVs(int channel, List<Vector2> list) { if (channel == 0) uv = list.ToArray(); }
         public void SetColors(List<Color> list) => colors = list.ToArray();
@@ -122,7 +118,7 @@ namespace UnityEngine
     /// <summary>Material slots, visibility and world bounds; sharedMaterials returns a copy, material instantiates on first access.</summary>
     public class Renderer : Component
     {
-        public bool enabled = true, receiveShadows = true;
+        public bool enabled = true;
         public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
         Material[] mats = new Material[0];
         bool instanced;
@@ -248,7 +244,6 @@ namespace UnityEngine
         public TextureFormat format;
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) { w = width; h = height; this.format = format; }
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain, bool linear) : this(width, height, format, mipChain) { }
         Color[] P => px ??= new Color[w * h];
         static Texture2D white;
         public static Texture2D whiteTexture { get { if (!white) { white = new Texture2D(4, 4) { name = "UnityWhite" }; white.SetPixels(Enumerable.Repeat(Color.white, 16).ToArray()); } return white; } }
@@ -258,9 +253,7 @@ namespace UnityEngine
         public void SetPixels(int x, int y, int bw, int bh, Color[] c) { for (int j = 0; j < bh; j++) for (int i = 0; i < bw; i++) SetPixel(x + i, y + j, c[j * bw + i]); }
         public Color[] GetPixels() => (Color[])P.Clone();
         public void SetPixels32(Color32[] c) => SetPixels(c.Select(x => (Color)x).ToArray());
-        public Color32[] GetPixels32() => P.Select(x => (Color32)x).ToArray();
         public void Apply() { }
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
         /// <summary>Copies a block of the active RenderTexture (blank screen when none) to (dx,dy).</summary>
         public void ReadPixels(Rect src, int dx, int dy)
         {
@@ -304,7 +297,7 @@ namespace UnityEngine
     {
         public LightType type = LightType.Point;
         public Color color = Color.white;
-        public float intensity = 1, shadowStrength = 1, shadowBias = .05f, range = 10, spotAngle = 30;
+        public float intensity = 1, shadowStrength = 1, shadowBias = .05f, range = 10;
         public LightShadows shadows;
     }
 
@@ -313,8 +306,8 @@ namespace UnityEngine
         public static Material skybox;
         public static Light sun;
         public static AmbientMode ambientMode;
-        public static Color ambientSkyColor, ambientEquatorColor, ambientGroundColor, ambientLight, fogColor;
-        public static float ambientIntensity = 1, reflectionIntensity = 1, fogDensity;
+        public static Color ambientSkyColor, ambientEquatorColor, ambientGroundColor;
+        public static float ambientIntensity = 1, reflectionIntensity = 1;
         public static bool fog;
     }
 
@@ -356,6 +349,5 @@ namespace UnityEngine
     {
         /// <summary>Writes the screen record (what the last frame drew, one item a line) as text to the path.</summary>
         public static void CaptureScreenshot(string path) { var d = Path.GetDirectoryName(Path.GetFullPath(path)); Directory.CreateDirectory(d); File.WriteAllText(path, GUI.ScreenRecordText()); }
-        public static void CaptureScreenshot(string path, int superSize) => CaptureScreenshot(path);
     }
 }

@@ -18,7 +18,6 @@ namespace UnityEngine
         public static string productName { get; internal set; } = "";
         public static string version { get; internal set; } = "1.0";
         public static int targetFrameRate = -1;
-        public static bool isPlaying => true;
         internal static bool quitRequested; internal static int exitCode;
         internal static readonly List<string> openedURLs = new List<string>();
         /// <summary>($XDG_CONFIG_HOME or ~/.config)/unity3d/company/product, created on first use as the player does.</summary>
@@ -48,9 +47,7 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object m) => Application.Log(m?.ToString() ?? "Null", "", LogType.Log);
-        public static void LogWarning(object m) => Application.Log(m?.ToString() ?? "Null", Environment.StackTrace, LogType.Warning);
         public static void LogError(object m) => Application.Log(m?.ToString() ?? "Null", Environment.StackTrace, LogType.Error);
-        public static void LogException(Exception e) => Application.ReportException(e);
     }
 
     public static class SystemInfo
@@ -175,12 +172,6 @@ namespace UnityEngine
 
 namespace UnityEngine.SceneManagement
 {
-    public struct Scene { public string name { get; internal set; } public bool isLoaded => true; }
-    /// <summary>One scene, stored by name; loading another changes only the name.</summary>
-    public static class SceneManager
-    {
-        static Scene active = new Scene { name = "Main" };
-        public static Scene GetActiveScene() => active;
-        public static void LoadScene(string name) => active = new Scene { name = name };
-    }
+    /// <summary>Empty: the game only names the namespace.</summary>
+    public static class SceneManager { }
 }

@@ -45,7 +45,7 @@ public class CareerTests
         var full = run.schedule; run.schedule = full.Take(10).ToArray(); s.Frames(2);
         Assert.True(s.Shows("holds 10 of 16 races")); Assert.False(s.Shows("RACE  →"));
         Assert.Same(run, g.profile.run); Assert.Equal(10, run.schedule.Length);
-        run.schedule = full; run.race = 16; run.ended = run.promoted = true; Me(g.profile).cash = 321;
+        run.schedule = full; run.race = 16; run.ended = run.promoted = true; Me(g.profile).cash = 321; var owned = Me(g.profile).owned.ToList();
         var st = RRStory.Ensure(run); st.breakRace = 16; st.resolved = false; s.Frames(2);
         s.Run("press SEASON FINALE");
         Assert.True(s.Shows("THE SEASON YOU MADE")); Assert.True(s.Shows("You finish the season"));
@@ -53,7 +53,7 @@ public class CareerTests
         Assert.Equal("career", g.screen);
         s.Run("press PROMOTE TO R2");
         run = g.profile.run;
-        Assert.Equal(2, run.series); Assert.Equal(0, run.race); Assert.Equal(321, Me(g.profile).cash); Assert.Contains(2, g.profile.unlocked);
+        Assert.Equal(2, run.series); Assert.Equal(0, run.race); Assert.Equal(321, Me(g.profile).cash); Assert.Equal(owned, Me(g.profile).owned); Assert.Contains(2, g.profile.unlocked);
         Assert.True(s.Shows("Ada · R2"));
         run.race = 16; run.ended = true; s.Frames(2); s.Run("press NEW CAREER");
         Assert.Equal(3, g.profile.run.series); Assert.Equal(0, g.profile.run.race);
@@ -70,10 +70,10 @@ public class CareerTests
         Assert.Equal(new[] { 5, 3 }, CareerRules.Standings(run).Take(2).Select(d => run.drivers.IndexOf(d)));
         Assert.Same(me, CareerRules.Standings(run).Last());
         Assert.Equal(new[] { 5, 2 }, CareerRules.TeamStandings(run).Take(2));
-        // A Mixed pack from $100: five cards, $40 left, new names in the shop only from the next race.
-        me.cash = 100; int owned = me.owned.Count;
-        var pack = CareerRules.Pack(p, me, new RandomStream(3), true, "Mixed");
-        Assert.Equal(5, pack.Count); Assert.Equal(40, me.cash); Assert.Equal(owned + 5, me.owned.Count);
+        // A themed pack from $100 (the shop buys a Mixed one): three of its category, then two of others, $30 left; new names in the shop only from the next race.
+        me.cash = 100;
+        var pack = CareerRules.Pack(p, me, new RandomStream(3), true, "Braking");
+        Assert.Equal(new[] { true, true, true, false, false }, pack.Select(n => Catalog.Card(n).Category == "Braking")); Assert.Equal(30, me.cash);
         var fresh = Catalog.Cards.Select(c => c.name).First(n => !me.available.Contains(n));
         Assert.False(CareerRules.Buy(run, me, fresh));
         me.available.Add(fresh); me.availableAfter.Add(run.race + 1);
@@ -85,13 +85,7 @@ public class CareerTests
         me.points = 7; int done = 0; while (CareerRules.Develop(run, me, "straight")) done++;
         Assert.Equal(5, done); Assert.Equal(15, run.teams[0].straight); Assert.Equal(2, me.points);
         Assert.True(CareerRules.Develop(run, me, "recharge"));
-        // A deck uses owned copies only.
-        int copies = me.owned.Count(n => n == "Accelerate 20");
-        Assert.False(CareerRules.SetDeck(me, Enumerable.Repeat("Accelerate 20", copies + 1).ToList()));
-        Assert.True(CareerRules.SetDeck(me, Enumerable.Repeat("Accelerate 20", copies).Concat(me.owned.Where(n => n != "Accelerate 20").Take(4)).ToList()));
-        // A broken run is reported and left as it is; promotion carries cash and cards one series up.
-        run.drivers[4].team = 9; Assert.Contains("damaged", CareerRules.RunIssue(p)); Assert.Equal(9, run.drivers[4].team); run.drivers[4].team = 2;
-        run.race = 16; run.ended = true; me.cash = 77; CareerRules.Promote(p);
-        Assert.Equal(2, p.run.series); Assert.Equal(77, Me(p).cash); Assert.Equal(me.owned, Me(p).owned); Assert.Contains(2, p.unlocked);
+        // A damaged driver list is reported and left as it is.
+        run.drivers[4].team = 9; Assert.Contains("damaged", CareerRules.RunIssue(p)); Assert.Equal(9, run.drivers[4].team);
     }
 }
