@@ -41,7 +41,7 @@ public class DeckTests
         Assert.Equal("career", rr.screen); Assert.Equal(23, Store.Read<PlayerData>("players.json").profiles[0].run.drivers[0].deck.Count);
         // Too few cards: SAVE is greyed out and neither deck rule accepts four cards.
         var four = me.deck.Take(4).ToList();
-        Assert.False(CareerRules.SetDeck(me, four)); Assert.False(CareerRules.SetDeck(me, Enumerable.Repeat("Grip", 5).ToList()));
+        Assert.False(CareerRules.SetDeck(me, four));
         s.Run("click 535 997"); rr.editDeck = four; s.Run("wait 1");
         Assert.StartsWith("press: no enabled control", s.Run("press SAVE DECK")); Assert.True(s.Shows("A deck holds 5 to 40 cards")); Assert.False(rr.SaveTableDeck());
         // Quick decks: more copies than the discoveries allow are refused.

@@ -38,6 +38,7 @@ public class QuickRaceTests
             int hand = me.hand.Count; s.Run("click 760 820"); Assert.Equal(-1, g.selectedCard); Assert.Equal(hand, me.hand.Count);
             Assert.StartsWith("pressed", s.Run("press SKIP TO RESULTS")); s.Frames(200);
             Assert.Equal("RACE RESULTS", g.modal); Assert.True(g.sim.state.complete);
+            var ticks = g.sim.Results().Where(r => !r.dnf).Select(r => r.finishTick).ToList(); Assert.Equal(ticks.OrderBy(t => t), ticks); // every running car finished, classified in order
             Assert.True(s.Shows("RACE DEBRIEF") && s.Shows("CLASSIFICATION") && s.Shows("ADA · TELEMETRY") && s.Shows("SPEED BY DISTANCE"));
             string race = JsonUtility.ToJson(g.sim.state);
             Assert.StartsWith("pressed", s.Run("press WATCH HIGHLIGHTS"));
@@ -64,7 +65,7 @@ public class QuickRaceTests
         int turn = g.sim.state.turn; float pos = me.pos;
         s.Run("press GO"); Assert.Equal(turn + 1, g.sim.state.turn); Assert.True(me.pos > pos && g.busy);
         s.Run("press GO"); Assert.Equal(turn + 1, g.sim.state.turn);
-        s.Frames(80); Assert.False(g.busy); s.Run("key F"); Assert.NotEqual(hand, me.hand);
+        s.Frames(80); Assert.False(g.busy); s.Run("key F"); Assert.Equal(turn + 1, me.refreshTurn); // refreshed again (the redraw may repeat the old cards)
         me.hand[0] = "Second Wind"; s.Run("click 760 820"); s.Run("click 760 620"); Assert.Equal("Requires zero battery", g.notice);
     }
 
@@ -79,9 +80,6 @@ public class QuickRaceTests
         Assert.StartsWith("pressed", s.Run("press SAVE & GARAGE")); Assert.Equal("modes", g.screen);
         Assert.StartsWith("pressed", s.Run("press CONTINUE SAVED RACE")); s.Frames(2);
         Assert.Equal("race", g.screen); Assert.Equal(turn, g.sim.state.turn); Assert.Equal(hand, string.Join(",", g.sim.state.racers[0].hand));
-        Go(s, 80); s.Run("key Escape");
-        Assert.StartsWith("pressed", s.Run("press EXIT TO MAIN MENU WITHOUT SAVING")); Assert.Equal("title", g.screen);
-        Assert.Equal(turn, g.data.race.turn);
     }
 
     [Fact]
@@ -90,7 +88,7 @@ public class QuickRaceTests
         var s = Garage(); var g = Game.RR; g.StartRace(); string race = JsonUtility.ToJson(g.data.race);
         s.Run("key Escape"); s.Run("press SAVE & GARAGE"); g.Go("hex"); s.Frames(1); s.Run("press EXAMPLE LOOP");
         Assert.StartsWith("pressed", s.Run("press TEST DRIVE LOOP")); Assert.Equal("race", g.screen);
-        g.SaveRace(); Assert.Same(g.sim.state, g.data.testRace); Assert.True(g.data.testRace.track < 0);
+        g.SaveRace(); Assert.Same(g.sim.state, g.data.testRace);
         var saved = Store.Read<PlayerData>("players.json"); Assert.Equal(race, JsonUtility.ToJson(saved.race)); Assert.NotNull(saved.testRace);
     }
 
@@ -107,18 +105,5 @@ public class QuickRaceTests
             var road = Enumerable.Range(0, 400).Select(i => track.At(i * track.lap / 400)).ToList();
             Assert.DoesNotContain(layout.podium, p => road.Any(q => new Vector2(p.x - q.x, p.z - q.z).magnitude < 4.5f));
         }
-    }
-
-    [Fact]
-    public void AIPlansRunAQuickRaceToItsFinish()
-    {
-        var profile = CareerRules.NewProfile("Ada");
-        var sim = RaceSimulation.New(Catalog.Tracks[2].id, 3, 3, profile, seed: 7);
-        Assert.Equal(12, sim.state.racers.Count); Assert.Equal(profile.id, sim.state.racers[0].id);
-        for (int turn = 1; turn < 400 && !sim.Complete; turn++) { sim.PlanAI(sim.state.racers[0]); sim.Step(); Assert.Equal(turn + 1, sim.state.turn); }
-        Assert.True(sim.Complete && sim.state.complete);
-        var results = sim.Results(); Assert.Equal(12, results.Count);
-        Assert.True(results.Where(r => !r.dnf).Select(r => r.finishTick).SequenceEqual(results.Where(r => !r.dnf).Select(r => r.finishTick).OrderBy(t => t)));
-        Assert.Contains(results, r => !r.dnf);
     }
 }

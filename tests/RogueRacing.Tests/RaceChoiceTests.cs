@@ -67,9 +67,10 @@ public class RaceChoiceTests
         Application.logMessageReceived += log;
         try
         {
-            s.Frames(610); int saved = g.data.race.turn; s.Run("press GO"); s.Frames(80); s.Run("key Escape");
+            s.Run("press GO"); s.Frames(80 + 610); // turn 2, then the 10 s autosave
+            s.Run("press GO"); s.Frames(80); s.Run("key Escape");
             Assert.StartsWith("pressed", s.Run("press EXIT TO MAIN MENU WITHOUT SAVING")); s.Frames(2);
-            Assert.Equal("title", g.screen); Assert.Null(g.sim); Assert.Empty(errors); Assert.Equal(saved, g.data.race.turn);
+            Assert.Equal("title", g.screen); Assert.Null(g.sim); Assert.Empty(errors); Assert.Equal(2, g.data.race.turn);
         }
         finally { Application.logMessageReceived -= log; }
     }
