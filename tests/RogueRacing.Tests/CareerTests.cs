@@ -7,8 +7,7 @@ public class CareerTests
     /// <summary>A new driver who skipped the tutorial, on the career screen.</summary>
     internal static PlayerSession Career(string saves = null)
     {
-        var s = Game.Start(saves);
-        foreach (var c in new[] { "press ENTER GARAGE", "press CREATE NEW DRIVER", "click 300 635", "type Ada", "press CREATE DRIVER", "press SKIP", "press CAREER" }) s.Run(c);
+        var s = Game.Start(saves).Garage(); s.Run("press CAREER");
         return s;
     }
     internal static CareerDriver Me(Profile p) => p.run.drivers.First(d => d.id == p.id);

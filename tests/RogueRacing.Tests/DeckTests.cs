@@ -11,7 +11,7 @@ public class DeckTests
     [Fact]
     public void QuickDeckIsBuiltOnTheTableAndSaved()
     {
-        var s = ProfileTests.WithDriver("Ada"); var rr = Game.RR;
+        var s = Game.Start().Garage(); var rr = Game.RR;
         s.Run("press SINGLE RACE"); s.Run("click 1260 845");
         Assert.Equal("deck", rr.screen); Assert.True(s.Shows("24 / 40 CARDS"));
         // Filtered to braking, a loose Brake 20 is dragged onto the deck.
@@ -29,7 +29,7 @@ public class DeckTests
     [Fact]
     public void CareerDeckSavesOwnedCopiesAndBadDecksAreRefused()
     {
-        var s = ProfileTests.WithDriver("Ada"); var rr = Game.RR;
+        var s = Game.Start().Garage(); var rr = Game.RR;
         s.Run("press CAREER CHAMPIONSHIP"); s.Run("wait 2"); s.Run("click 535 997");
         Assert.Equal("deck", rr.screen);
         var me = rr.profile.run.drivers[0];

@@ -15,7 +15,7 @@ public class FantasyTests
         try
         {
             using var league = new Service("LeagueService", url, "/round");
-            var s = Game.Start(); Service.NewDriver(s);
+            var s = Game.Start().Garage();
             s.Run("press FANTASY LEAGUE"); Assert.Equal("fantasy", Game.RR.screen);
             s.Run("press SIGN IN");
             Assert.True(Service.Until(s, () => s.Shows("CREATE YOUR TEAM")));
@@ -53,7 +53,7 @@ public class FantasyTests
     public void LeagueIsOfflineWithoutTheSettingAndUnreachableWhenTheServiceIsDown()
     {
         Environment.SetEnvironmentVariable("RR_LEAGUE_URL", null);
-        var s = Game.Start(); Service.NewDriver(s);
+        var s = Game.Start().Garage();
         s.Run("press FANTASY LEAGUE"); s.Run("press SIGN IN");
         Assert.True(s.Shows("The fantasy league is offline: no league service is set (RR_LEAGUE_URL)."));
         Assert.Equal("", Game.RR.fantasy.token);

@@ -10,7 +10,6 @@ public class ProfileTests
     {
         s.Run("press CREATE NEW DRIVER"); s.Run("click 300 635"); s.Run("type " + name); s.Run("press CREATE DRIVER"); s.Run("press SKIP FOR NOW");
     }
-    internal static PlayerSession WithDriver(string name) { var s = Game.Start(); s.Run("press ENTER GARAGE"); Create(s, name); return s; }
 
     [Fact]
     public void DriverIsCreatedEditedSelectedAndDeleted()
@@ -58,7 +57,7 @@ public class ProfileTests
     [Fact]
     public void LiveryStudioSavesColoursPresetsAndTeamPresets()
     {
-        var s = WithDriver("Ada"); var rr = Game.RR;
+        var s = Game.Start().Garage(); var rr = Game.RR;
         rr.Go("livery"); s.Run("wait 1");
         Assert.NotNull(rr.world.PreviewCar);
         s.Run("press WINGS / SIDEPODS"); s.Run("click 150 465"); s.Run("press ACCENTS"); s.Run("click 150 530"); s.Run("press BODY"); s.Run("click 315 595");
@@ -76,7 +75,7 @@ public class ProfileTests
     [Fact]
     public void StoreReadsBackAndReportsAFailedWrite()
     {
-        var s = WithDriver("Ada"); var rr = Game.RR;
+        var s = Game.Start().Garage(); var rr = Game.RR;
         File.WriteAllText(Store.PathFor("bad.json"), "{ not json");
         Assert.Empty(Store.Read<PlayerData>("bad.json").profiles);
         // The game's own save shows the reason in its SAVE FAILED modal.

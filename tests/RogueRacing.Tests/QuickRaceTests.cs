@@ -7,13 +7,6 @@ using ZenneVik.RogueRacing;
 /// <summary>Issue 8: a quick race from the garage to its highlights, and the rules it rests on.</summary>
 public class QuickRaceTests
 {
-    /// <summary>A new driver made on ENTER GARAGE, left in the garage.</summary>
-    static PlayerSession Garage()
-    {
-        var s = Game.Start();
-        foreach (var c in new[] { "press ENTER GARAGE", "press CREATE NEW DRIVER", "click 330 635", "type Ada", "press CREATE DRIVER", "press SKIP FOR NOW" }) s.Run(c);
-        Assert.Equal("modes", Game.RR.screen); return s;
-    }
     /// <summary>The cockpit HUD draws its text glyph by glyph along the halo.</summary>
     static string Halo(PlayerSession s) => string.Concat(s.Screen().Where(l => l.StartsWith("label") && l.Length - l.IndexOf('"') == 3).Select(l => l[l.Length - 2]));
     /// <summary>GO, then the 1.25 s move (time runs 25× so it takes three frames).</summary>
@@ -23,7 +16,7 @@ public class QuickRaceTests
     [Fact]
     public void QuickRaceFromTheGarageToTheHighlights()
     {
-        var s = Garage(); s.Run("press SINGLE RACE");
+        var s = Game.Start().Garage(); s.Run("press SINGLE RACE");
         Assert.True(s.Shows("SELECT CIRCUIT") && s.Shows("Cape Meridian") && s.Shows("PREPARING CIRCUIT") && s.Shows("3 LAPS"));
         s.Frames(4); Assert.False(s.Shows("PREPARING CIRCUIT"));
         Assert.StartsWith("pressed", s.Run("press START RACE"));
@@ -54,7 +47,7 @@ public class QuickRaceTests
     [Fact]
     public void WheelRaisesThenPlaysRefreshesOnceAndGoResolvesOneTurn()
     {
-        var s = Garage(); var g = Game.RR; g.StartRace(); s.Frames(2);
+        var s = Game.Start().Garage(); var g = Game.RR; g.StartRace(); s.Frames(2);
         var me = g.sim.state.racers[0]; me.hand = new System.Collections.Generic.List<string> { "Accelerate 20", "Brake 20", "Grip", "Charge 1", "Fuel" }; me.energy = 3;
         s.Run("click 760 820"); Assert.Equal(0, g.selectedCard); Assert.Equal(5, me.hand.Count);
         s.Run("click 760 620"); Assert.Equal(-1, g.selectedCard); Assert.Equal(4, me.hand.Count);
@@ -72,7 +65,7 @@ public class QuickRaceTests
     [Fact]
     public void PauseSavesNothingAndSaveResumeKeepsTheRace()
     {
-        var s = Garage(); var g = Game.RR; g.StartRace(); s.Frames(2); Go(s, 80); Assert.Equal(2, g.sim.state.turn);
+        var s = Game.Start().Garage(); var g = Game.RR; g.StartRace(); s.Frames(2); Go(s, 80); Assert.Equal(2, g.sim.state.turn);
         s.Run("key Escape"); Assert.True(g.paused && s.Shows("RACE PAUSED"));
         string before = Saved(g); s.Frames(700); Assert.Equal(before, Saved(g));
         s.Run("press DISPLAY SETTINGS"); Assert.True(s.Shows("RACE DISPLAY SETTINGS")); s.Run("press RETURN TO RACE"); Assert.False(g.paused);
@@ -85,7 +78,7 @@ public class QuickRaceTests
     [Fact]
     public void TestDriveSavesIntoTestRaceAndLeavesTheRaceAlone()
     {
-        var s = Garage(); var g = Game.RR; g.StartRace(); string race = JsonUtility.ToJson(g.data.race);
+        var s = Game.Start().Garage(); var g = Game.RR; g.StartRace(); string race = JsonUtility.ToJson(g.data.race);
         s.Run("key Escape"); s.Run("press SAVE & GARAGE"); g.Go("hex"); s.Frames(1); s.Run("press EXAMPLE LOOP");
         Assert.StartsWith("pressed", s.Run("press TEST DRIVE LOOP")); Assert.Equal("race", g.screen);
         g.SaveRace(); Assert.Same(g.sim.state, g.data.testRace);

@@ -10,8 +10,7 @@ public class RaceChoiceTests
 {
     static PlayerSession Race()
     {
-        var s = Game.Start();
-        foreach (var c in new[] { "press ENTER GARAGE", "press CREATE NEW DRIVER", "click 330 635", "type Ada", "press CREATE DRIVER", "press SKIP FOR NOW" }) s.Run(c);
+        var s = Game.Start().Garage();
         Game.RR.StartRace(); s.Frames(2); return s;
     }
     /// <summary>Raises a card of the wheel, then plays it.</summary>

@@ -31,12 +31,6 @@ sealed class Service : IDisposable
         for (var t = Stopwatch.StartNew(); !done(); s.Frames(1)) if (t.Elapsed.TotalSeconds > seconds) return false;
         return true;
     }
-    /// <summary>Creates a driver as a new player does and lands in the driver garage.</summary>
-    public static void NewDriver(PlayerSession s)
-    {
-        foreach (var c in new[] { "press ENTER GARAGE", "press CREATE NEW DRIVER", "click 330 635", "type Ana", "press CREATE DRIVER", "press SKIP FOR NOW" }) s.Run(c);
-        Assert.True(s.Shows("FANTASY LEAGUE"));
-    }
 }
 
 public class ReportTests
@@ -49,7 +43,7 @@ public class ReportTests
         try
         {
             var s = Game.Start(); RRReports.SuppressNetwork = false;
-            Service.NewDriver(s);
+            s.Garage();
             Game.RR.StartRace(); s.Run("wait 10"); // what START RACE calls, without the circuit preview (seconds of ground building)
             Assert.Equal("race", Game.RR.screen);
             s.Run("press Report a bug");

@@ -3,19 +3,10 @@ using ZenneVik.RogueRacing;
 
 public class TutorialTests
 {
-    /// <summary>Creates a driver on the create screen, which offers the tutorial.</summary>
-    internal static PlayerSession NewDriver()
-    {
-        var s = Game.Start();
-        s.Run("press ENTER GARAGE"); s.Run("press CREATE NEW DRIVER"); s.Run("click 330 635"); s.Run("type Ana"); s.Run("press CREATE DRIVER");
-        Assert.Equal("tutorial-offer", Game.RR.screen);
-        return s;
-    }
-
     [Fact]
     public void NewDriverPlaysTheGuidedLapsToTutorialComplete()
     {
-        var s = NewDriver();
+        var s = Game.Start().NewDriver();
         s.Run("press START TUTORIAL");
         Assert.Equal("Rookie Training Circuit", Game.RR.sim.track.name);
         Assert.Equal(3, Game.RR.sim.track.laps);
@@ -47,7 +38,7 @@ public class TutorialTests
     [Fact]
     public void SkipGoesToTheGarageAndSettingsReplaysTheTutorial()
     {
-        var s = NewDriver();
+        var s = Game.Start().NewDriver();
         s.Run("press SKIP FOR NOW");
         Assert.True(s.Shows("DRIVER GARAGE"));
         Assert.True(Store.Read<PlayerData>("players.json").profiles[0].tutorialSkipped);
