@@ -16,17 +16,18 @@ public class RRFantasy:MonoBehaviour{
  static readonly HttpClient http=new HttpClient{Timeout=TimeSpan.FromSeconds(15)};
  static string url=>(Environment.GetEnvironmentVariable("RR_LEAGUE_URL")??"").TrimEnd('/');
  public string token="",notice="",teamName="",boost="";
- public bool busy,constructors,created,editing,locked;
+ public bool busy,constructors,created,editing;
  public List<string> drivers=new List<string>(),teams=new List<string>();
- public Dictionary<string,object> profile=new Dictionary<string,object>(),teamDetail;Dictionary<string,object> weekend=new Dictionary<string,object>();
- public Dictionary<string,object> Weekend=>weekend;
- void Awake(){if(url=="")notice="The fantasy league is offline: no league service is set (RR_LEAGUE_URL).";}
+ public Dictionary<string,object> profile=new Dictionary<string,object>(),teamDetail;
+ public Dictionary<string,object> Weekend{get;private set;}=new Dictionary<string,object>();
+ public bool Locked{get;private set;}
+ const string Offline="The fantasy league is offline: no league service is set (RR_LEAGUE_URL).";
+ void Awake(){if(url=="")notice=Offline;}
  /// <summary>Total price of the picked drivers and constructors in $m.</summary>
  public int Cost=>Catalog.Fantasy.Where(f=>drivers.Contains(f.id)||teams.Contains(f.id)).Sum(f=>f.price);
- public bool Locked=>locked;
  /// <summary>The published weekend's deadline has gone; a missing or unreadable deadline never counts as passed.</summary>
  public bool DeadlinePassed=>Deadline(out var d)&&DateTime.UtcNow>=d;
- bool Deadline(out DateTime d){return DateTime.TryParse(Json.Str(weekend,"deadline"),System.Globalization.CultureInfo.InvariantCulture,System.Globalization.DateTimeStyles.AdjustToUniversal|System.Globalization.DateTimeStyles.AssumeUniversal,out d);}
+ bool Deadline(out DateTime d){return DateTime.TryParse(Json.Str(Weekend,"deadline"),System.Globalization.CultureInfo.InvariantCulture,System.Globalization.DateTimeStyles.AdjustToUniversal|System.Globalization.DateTimeStyles.AssumeUniversal,out d);}
  /// <summary>Time left to the deadline as days, hours and minutes.</summary>
  public string Countdown(){if(!Deadline(out var d))return "No deadline published";var left=d-DateTime.UtcNow;return left<=TimeSpan.Zero?"Deadline passed":"Deadline in "+(left.Days>0?left.Days+"d ":"")+left.Hours+"h "+left.Minutes+"m";}
  /// <summary>Adds or removes a pick; at most five drivers and two constructors, and a removed driver loses the boost.</summary>
@@ -34,7 +35,7 @@ public class RRFantasy:MonoBehaviour{
  /// <summary>Signs in under the active driver's name, then loads the team.</summary>
  public void StartLogin(){var game=GetComponent<RRGame>();string name=game!=null&&game.profile!=null?game.profile.name:"Driver";
   StartCoroutine(Call("POST","/login",new Dictionary<string,object>{{"name",name}},r=>{token=Json.Str(r,"token");return Load();}));}
- public void SignOut(){token="";profile=new Dictionary<string,object>();weekend=new Dictionary<string,object>();drivers.Clear();teams.Clear();boost=teamName="";created=editing=locked=false;teamDetail=null;notice="Signed out.";}
+ public void SignOut(){token="";profile=new Dictionary<string,object>();Weekend=new Dictionary<string,object>();drivers.Clear();teams.Clear();boost=teamName="";created=editing=Locked=false;teamDetail=null;notice="Signed out.";}
  /// <summary>Reloads the team, weekend and league from the service and leaves editing unless no team exists yet.</summary>
  public IEnumerator Load(){return Call("GET","/team",null,r=>{Apply(r);return null;});}
  /// <summary>Sends the lineup, name and boost; lockWeekend locks it for the weekend and unlockWeekend opens it again. A full lineup of five drivers and two constructors within $100m is needed.</summary>
@@ -42,11 +43,11 @@ public class RRFantasy:MonoBehaviour{
   if(teamName.Trim()==""){notice="Name your team first.";return;}if(drivers.Count!=5||teams.Count!=2||Cost>100){notice="Pick five drivers and two constructors within $100m.";return;}
   var body=new Dictionary<string,object>{{"name",teamName.Trim()},{"drivers",drivers},{"teams",teams},{"boost",boost},{"lock",lockWeekend},{"unlock",unlockWeekend}};
   StartCoroutine(Call("POST","/team",body,r=>{Apply(r);notice=lockWeekend?"Weekend locked.":unlockWeekend?"Weekend unlocked.":"Team saved.";return null;}));}
- void Apply(Dictionary<string,object> r){weekend=Json.Obj(r.Get("weekend"));profile=Json.Obj(r.Get("profile"));var team=r.Get("team") as Dictionary<string,object>;created=team!=null;team=Json.Obj(team);
-  teamName=Json.Str(team,"name",teamName);drivers=Json.Arr(team.Get("drivers")).Select(x=>x.ToString()).ToList();teams=Json.Arr(team.Get("teams")).Select(x=>x.ToString()).ToList();boost=Json.Str(team,"boost");locked=Json.Bool(team,"locked");editing=!created;notice="";}
+ void Apply(Dictionary<string,object> r){Weekend=Json.Obj(r.Get("weekend"));profile=Json.Obj(r.Get("profile"));var team=r.Get("team") as Dictionary<string,object>;created=team!=null;team=Json.Obj(team);
+  teamName=Json.Str(team,"name",teamName);drivers=Json.Arr(team.Get("drivers")).Select(x=>x.ToString()).ToList();teams=Json.Arr(team.Get("teams")).Select(x=>x.ToString()).ToList();boost=Json.Str(team,"boost");Locked=Json.Bool(team,"locked");editing=!created;notice="";}
  /// <summary>Runs one request while busy, waiting frame by frame for the task; a refusal or failure is shown in notice and the follow-up (a nested coroutine or null) runs only on success.</summary>
  IEnumerator Call(string method,string path,Dictionary<string,object> body,Func<Dictionary<string,object>,IEnumerator> done){
-  if(url==""){notice="The fantasy league is offline: no league service is set (RR_LEAGUE_URL).";yield break;}if(busy)yield break;busy=true;
+  if(url==""){notice=Offline;yield break;}if(busy)yield break;busy=true;
   var task=Send(method,path,body);while(!task.IsCompleted)yield return null;busy=false;
   if(task.IsFaulted){notice="The league service is unreachable. Try again later.";yield break;}
   Dictionary<string,object> reply;try{reply=Json.Parse(task.Result.text) as Dictionary<string,object>;}catch(Exception){reply=null;}

@@ -95,10 +95,11 @@ public class RRWheelScreen : MonoBehaviour {
 		var ray = displayCamera.ScreenPointToRay(new Vector3(screen.x, Screen.height - screen.y, 0));
 		Hit(new Plane(-assembly.forward, assembly.position).Raycast(ray, out float distance) ? (Vector2)assembly.InverseTransformPoint(ray.GetPoint(distance)) : new Vector2(99, 99), button);
 	}
+	static Vector2[] Corners(Rect r) => new[] { r.min, r.max, new Vector2(r.xMin, r.yMax), new Vector2(r.xMax, r.yMin) };
 	/// <summary>GUI screen rect (y down) around the projection of a rect of the screen plane.</summary>
 	Rect ScreenRect(Rect area) {
 		Place(); float x0 = float.MaxValue, y0 = float.MaxValue, x1 = float.MinValue, y1 = float.MinValue;
-		foreach(var corner in new[] { area.min, area.max, new Vector2(area.xMin, area.yMax), new Vector2(area.xMax, area.yMin) }) {
+		foreach(var corner in Corners(area)) {
 			var p = displayCamera.WorldToScreenPoint(assembly.TransformPoint(corner));
 			x0 = Mathf.Min(x0, p.x); x1 = Mathf.Max(x1, p.x); y0 = Mathf.Min(y0, Screen.height - p.y); y1 = Mathf.Max(y1, Screen.height - p.y);
 		}
@@ -110,7 +111,7 @@ public class RRWheelScreen : MonoBehaviour {
 	/// <summary>Refused when any corner of the frame falls behind the display camera or off the screen, as when the driver looks 85° or more to the side.</summary>
 	public bool SafeWheelProjection() {
 		Place();
-		foreach(var corner in new[] { Frame.min, Frame.max, new Vector2(Frame.xMin, Frame.yMax), new Vector2(Frame.xMax, Frame.yMin) }) {
+		foreach(var corner in Corners(Frame)) {
 			var p = displayCamera.WorldToViewportPoint(assembly.TransformPoint(corner));
 			if(p.z <= 0 || p.x < 0 || p.x > 1 || p.y < 0 || p.y > 1) return false;
 		}

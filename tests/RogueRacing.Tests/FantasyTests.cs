@@ -43,7 +43,7 @@ public class FantasyTests
             Assert.True(Service.Until(s, () => s.Shows("OWL CHASERS")));
             Assert.Equal(new[] { "d-kral", "d-ortiz", "d-brandt", "d-ito", "d-ruiz" }, f.drivers);
             Assert.Equal(new[] { "c-boreal", "c-mesa" }, f.teams);
-            Assert.Equal("d-kral", f.boost); Assert.True(f.locked);
+            Assert.Equal("d-kral", f.boost); Assert.True(f.Locked);
             s.Run("press STANDINGS"); Assert.True(s.Shows("#1 · 0 PTS"));
         }
         finally { Environment.SetEnvironmentVariable("RR_LEAGUE_URL", null); }
