@@ -46,7 +46,7 @@ namespace ZenneVik.RogueRacing
         }
         /// <summary>Starts a season in a series: 16 catalogue circuits (easier and same-region circuits together, so each four-race group travels little),
         /// 12 drivers in 6 teams (team = index/2, the player is driver 0 with the profile livery), base 10 straight/recharge (+5 for rival teams per series above R3).
-        /// A previous season carries the player's cash and cards over.</summary>
+        /// A previous season carries the player's cash and cards over; the story state is seeded from the new season's id.</summary>
         public static void Begin(Profile profile,int series,RandomStream random=null,Career previous=null)
         {
             Catalog.Load();random=random??new RandomStream((uint)DateTime.UtcNow.Ticks);
@@ -60,7 +60,7 @@ namespace ZenneVik.RogueRacing
             var me=run.drivers[0];var old=previous?.drivers?.FirstOrDefault(d=>d.id==profile.id);
             if(old!=null){me.cash=old.cash;me.owned=old.owned.ToList();me.deck=old.deck.ToList();}
             me.available=me.owned.Distinct().ToList();me.availableAfter=me.available.Select(_=>0).ToList();
-            profile.run=run;
+            profile.run=run;RRStory.Ensure(run);
         }
         /// <summary>"" when the saved season is usable (or absent/empty); otherwise why it cannot be played. Never changes the run.</summary>
         public static string RunIssue(Profile profile)

@@ -12,8 +12,8 @@ DateTime deadline = app.Configuration["deadline"] is string d ? DateTime.Parse(d
 
 object Weekend() => new { round, name = roundName, deadline = deadline.ToString("yyyy-MM-ddTHH:mm:ssZ") };
 int Total(Team t) => t.History.Sum(h => h.points);
-// Other teams' boost stays private until a round is scored; their history shows it.
-object Standings() => accounts.Values.Where(t => t.Created).OrderByDescending(Total).Select((t, i) => new { name = t.Name, rank = i + 1, total = Total(t), history = t.History, lineup = new { drivers = t.Drivers, teams = t.Teams } }).ToList();
+// Other teams see the lineup a team last locked (empty until it locks); their boost stays private until a round is scored.
+object Standings() => accounts.Values.Where(t => t.Created).OrderByDescending(Total).Select((t, i) => new { name = t.Name, rank = i + 1, total = Total(t), history = t.History, lineup = new { drivers = t.LockedDrivers, teams = t.LockedTeams } }).ToList();
 object State(Team t) => new {
     weekend = Weekend(),
     team = t.Created ? new { name = t.Name, drivers = t.Drivers, teams = t.Teams, boost = t.Boost, locked = t.Locked } : null,
@@ -39,6 +39,7 @@ app.MapPost("/team", (HttpRequest r, Lineup l) => { lock (gate) {
     if (string.IsNullOrWhiteSpace(l.Name) || drivers.Count != 5 || teams.Count != 2 || boost != "" && !drivers.Contains(boost))
         return Refuse(400, "A team needs a name, five drivers, two constructors and a boost on one of its drivers or none.");
     t.Name = l.Name.Trim(); t.Drivers = drivers; t.Teams = teams; t.Boost = boost; t.Created = true; t.Locked = l.Lock || t.Locked && !l.Unlock;
+    if (l.Lock) { t.LockedDrivers = drivers; t.LockedTeams = teams; }
     return Results.Json(State(t)); } });
 
 app.MapGet("/round", () => { lock (gate) return Results.Json(Weekend()); });
@@ -59,4 +60,4 @@ record SignIn(string? Name);
 record Lineup(string? Name, List<string>? Drivers, List<string>? Teams, string? Boost, bool Lock, bool Unlock);
 record Score(Dictionary<string, int>? Points, string? Next);
 record Round(int round, string name, string date, int points, object lineup);
-class Team { public string Name = "", Boost = ""; public List<string> Drivers = new(), Teams = new(); public bool Created, Locked; public List<Round> History = new(); }
+class Team { public string Name = "", Boost = ""; public List<string> Drivers = new(), Teams = new(), LockedDrivers = new(), LockedTeams = new(); public bool Created, Locked; public List<Round> History = new(); }

@@ -38,6 +38,18 @@ public class CareerTests
     }
 
     [Fact]
+    public void EachSeasonReadBackBeforeItsFirstEveningDrawsItsOwnInvitations()
+    {
+        string Offers()
+        {
+            Career(); var p = Store.Read<PlayerData>("players.json").profiles[0]; var st = p.run.story;
+            p.run.race = st.breakRace = 1; st.resolved = false; RRStory.Prepare(p);
+            return string.Join("/", st.offers.Select(o => o.id + o.roll));
+        }
+        Assert.NotEqual(Offers(), Offers());
+    }
+
+    [Fact]
     public void BrokenRunIsKeptAndTheSeasonEndsWithFinaleThenPromotionOrNewCareer()
     {
         var s = Career(); var g = Game.RR; var run = g.profile.run;

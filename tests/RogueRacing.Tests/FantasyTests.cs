@@ -30,6 +30,7 @@ public class FantasyTests
             s.Run("press CREATE TEAM");
             Assert.True(Service.Until(s, () => s.Shows("Team saved.")));
             Assert.True(s.Shows("OWL CHASERS") && s.Shows("ROUND 1 · PLANNING OPEN") && s.Shows("TRANSFER"));
+            Assert.True(s.Shows("texture [870,645,80,80] \"boost-chip\""));
             s.Run("drag 910 685 327 460"); // the spare BOOST chip onto the first driver saves it
             Assert.True(Service.Until(s, () => !f.busy && s.Shows("Team saved.")));
             s.Run("press LOCK WEEKEND");
@@ -44,7 +45,12 @@ public class FantasyTests
             Assert.Equal(new[] { "d-kral", "d-ortiz", "d-brandt", "d-ito", "d-ruiz" }, f.drivers);
             Assert.Equal(new[] { "c-boreal", "c-mesa" }, f.teams);
             Assert.Equal("d-kral", f.boost); Assert.True(f.Locked);
-            s.Run("press STANDINGS"); Assert.True(s.Shows("#1 · 0 PTS"));
+            // Picks changed after unlocking stay private: the standings show the roster last locked.
+            s.Run("press UNLOCK WEEKEND"); Assert.True(Service.Until(s, () => s.Shows("Weekend unlocked.")));
+            Pick(f, "d-kral", "d-lemaire"); f.Save(false, false);
+            Assert.True(Service.Until(s, () => s.Shows("Team saved.")));
+            s.Run("press STANDINGS"); s.Run("press Owl Chasers");
+            Assert.True(s.Shows(@"LAST LOCKED ROSTER\nTomas Kral, Amaya Ortiz"));
         }
         finally { Environment.SetEnvironmentVariable("RR_LEAGUE_URL", null); }
     }
