@@ -7,8 +7,6 @@ using UnityEngine;
 
 public class PlayerSession
 {
-    /// <summary>The game's RRGame type, or null while it is not in the build.</summary>
-    public static Type GameType => Type.GetType("ZenneVik.RogueRacing.RRGame, RogueRacing");
     /// <summary>True once the game called Application.Quit or a `quit` command ran.</summary>
     public bool Ended => quit || PlayerHost.QuitRequested;
     public int ExitCode => quit ? 0 : PlayerHost.ExitCode;
@@ -18,7 +16,7 @@ public class PlayerSession
     public PlayerSession()
     {
         PlayerHost.Init(); PlayerHost.BeforeSceneLoad();
-        new GameObject("RRGame").AddComponent(GameType ?? throw new InvalidOperationException("RRGame is not in the build yet"));
+        new GameObject("RRGame").AddComponent<ZenneVik.RogueRacing.RRGame>();
         PlayerHost.AfterSceneLoad(); Frames(1);
     }
     /// <summary>Runs n frames (fewer when the game quits).</summary>

@@ -5,7 +5,6 @@ static class Program
 {
     static int Main()
     {
-        if (PlayerSession.GameType == null) { Console.WriteLine("RRGame is not in the build yet"); return 0; }
         var session = new PlayerSession(); string line;
         // A URL the game opens goes to the browser: the player names it as it happens.
         while (!session.Ended && (line = Console.ReadLine()) != null) { int urls = UnityEngine.PlayerHost.OpenedURLs.Count; var output = session.Run(line); if (output != "") Console.WriteLine(output); for (int i = urls; i < UnityEngine.PlayerHost.OpenedURLs.Count; i++) Console.WriteLine("opened URL " + UnityEngine.PlayerHost.OpenedURLs[i]); }

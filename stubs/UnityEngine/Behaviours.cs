@@ -24,8 +24,6 @@ namespace UnityEngine
             var co = new Coroutine { owner = this, root = routine }; co.stack.Push(routine);
             Behaviours.routines.Add(co); Behaviours.Step(co); return co;
         }
-        public void StopCoroutine(Coroutine c) { if (c != null) c.done = true; }
-        public void StopCoroutine(IEnumerator e) { foreach (var c in Behaviours.routines) if (c.owner == this && c.root == e) c.done = true; }
     }
 
     public class YieldInstruction { }
@@ -35,7 +33,6 @@ namespace UnityEngine
         internal bool done; internal int wait, frame; internal float until; internal Coroutine target;
     }
     public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForSeconds : YieldInstruction { internal float s; public WaitForSeconds(float seconds) { s = seconds; } }
     public class WaitForSecondsRealtime : YieldInstruction { public float waitTime { get; set; } public WaitForSecondsRealtime(float time) { waitTime = time; } }
     /// <summary>Done at once (the stand-in loads synchronously); a coroutine yielding it resumes next frame.</summary>
     public class AsyncOperation : YieldInstruction { }
@@ -47,7 +44,7 @@ namespace UnityEngine
         internal static readonly List<Object> pendingDestroy = new List<Object>();
         internal static readonly List<Coroutine> routines = new List<Coroutine>();
         internal static int hold; // >0 while a hierarchy is being copied: no messages yet
-        const int Frame = 0, EndOfFrame = 1, Scaled = 2, Realtime = 3, Routine = 4;
+        const int Frame = 0, EndOfFrame = 1, Realtime = 2, Routine = 3;
         static readonly Dictionary<(Type, string), MethodInfo> cache = new Dictionary<(Type, string), MethodInfo>();
 
         static MethodInfo Find(Type t, string name)
@@ -102,7 +99,7 @@ namespace UnityEngine
             foreach (var co in routines.ToArray())
             {
                 if (co.done) continue;
-                bool go = co.wait == Frame ? Time.frameCount > co.frame : co.wait == Scaled ? Time.time >= co.until : co.wait == Realtime ? Time.realtimeSinceStartup >= co.until : co.wait == Routine && co.target.done;
+                bool go = co.wait == Frame ? Time.frameCount > co.frame : co.wait == Realtime ? Time.realtimeSinceStartup >= co.until : co.wait == Routine && co.target.done;
                 if (go) Step(co);
             }
             routines.RemoveAll(c => c.done);
@@ -125,7 +122,6 @@ namespace UnityEngine
                 switch (top.Current)
                 {
                     case WaitForEndOfFrame _: co.wait = EndOfFrame; return;
-                    case WaitForSeconds s: co.wait = Scaled; co.until = Time.time + s.s; return;
                     case WaitForSecondsRealtime s: co.wait = Realtime; co.until = Time.realtimeSinceStartup + s.waitTime; return;
                     case Coroutine c: if (c.done) continue; co.wait = Routine; co.target = c; return;
                     case IEnumerator e: co.stack.Push(e); continue;
@@ -202,10 +198,9 @@ namespace UnityEngine
         public static float deltaTime { get; private set; } = 1 / 60f;
         public static float unscaledDeltaTime { get; private set; } = 1 / 60f;
         public static float time { get; private set; }
-        public static float unscaledTime { get; private set; }
         public static float realtimeSinceStartup { get; private set; }
         public static int frameCount { get; private set; }
         public static float timeScale { get; set; } = 1;
-        internal static void Advance(float dt) { frameCount++; unscaledDeltaTime = dt; deltaTime = dt * timeScale; unscaledTime += dt; time += deltaTime; realtimeSinceStartup += dt; }
+        internal static void Advance(float dt) { frameCount++; unscaledDeltaTime = dt; deltaTime = dt * timeScale; time += deltaTime; realtimeSinceStartup += dt; }
     }
 }

@@ -96,9 +96,8 @@ namespace UnityEngine
 
         public static GUISkin skin = new GUISkin();
         public static Matrix4x4 matrix = Matrix4x4.identity;
-        public static Color color = Color.white, contentColor = Color.white, backgroundColor = Color.white;
+        public static Color color = Color.white, backgroundColor = Color.white;
         public static bool enabled = true, changed;
-        public static int depth;
         public static string tooltip = "";
 
         /// <summary>The last Repaint's record, one line an item.</summary>
@@ -110,7 +109,7 @@ namespace UnityEngine
         internal static void BeginPass()
         {
             clips.Clear(); clips.Add(new Clip { rect = new Rect(0, 0, Screen.width, Screen.height) });
-            matrix = Matrix4x4.identity; color = contentColor = backgroundColor = Color.white; enabled = true; changed = false; tooltip = "";
+            matrix = Matrix4x4.identity; color = backgroundColor = Color.white; enabled = true; changed = false; tooltip = "";
             ids = 0;
             if (Event.current.type == EventType.Repaint) drawing = new List<Item>();
         }

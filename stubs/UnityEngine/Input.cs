@@ -36,14 +36,13 @@ namespace UnityEngine
         /// <summary>Applies this frame's queued events: keys and buttons pressed/released in it, pointer, wheel, typed text.</summary>
         internal static void BeginFrame(IEnumerable<Event> events)
         {
-            down.Clear(); up.Clear(); wheel = Vector2.zero; inputString = ""; var from = at;
+            down.Clear(); up.Clear(); wheel = Vector2.zero; var from = at;
             foreach (var e in events)
             {
                 var k = e.type == EventType.MouseDown || e.type == EventType.MouseUp ? KeyCode.Mouse0 + e.button : e.keyCode;
                 if (e.type != EventType.KeyDown && e.type != EventType.KeyUp) at = e.at;
                 if (e.type == EventType.MouseDown || e.type == EventType.KeyDown && k != KeyCode.None) { down.Add(k); if (e.character == 0) held.Add(k); }
                 if (e.type == EventType.MouseUp || e.type == EventType.KeyUp) { up.Add(k); held.Remove(k); }
-                if (e.type == EventType.KeyDown && e.character != 0) inputString += e.character;
                 if (e.type == EventType.ScrollWheel) wheel -= e.delta;
             }
             move = at - from;
@@ -54,7 +53,6 @@ namespace UnityEngine
         public static bool GetMouseButton(int b) => GetKey(KeyCode.Mouse0 + b);
         public static bool GetMouseButtonDown(int b) => GetKeyDown(KeyCode.Mouse0 + b);
         public static bool GetMouseButtonUp(int b) => GetKeyUp(KeyCode.Mouse0 + b);
-        public static string inputString { get; private set; } = "";
         /// <summary>Window pixels, bottom-left origin.</summary>
         public static Vector3 mousePosition => new Vector3(at.x, Screen.height - at.y, 0);
         /// <summary>Wheel steps this frame; y is positive away from the user.</summary>
@@ -72,7 +70,6 @@ namespace UnityEngine
         public static int width => w;
         public static int height => h;
         public static FullScreenMode fullScreenMode = FullScreenMode.Windowed;
-        public static bool fullScreen { get => fullScreenMode != FullScreenMode.Windowed; set => fullScreenMode = value ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed; }
         /// <summary>The new size takes effect from the next frame.</summary>
         public static void SetResolution(int width, int height, FullScreenMode mode) { nextW = width; nextH = height; fullScreenMode = mode; }
         public static void SetResolution(int width, int height, bool fullscreen) => SetResolution(width, height, fullscreen ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed);

@@ -29,8 +29,6 @@ namespace UnityEngine
         /// <summary>A copy: GameObjects (and components) clone their whole hierarchy; meshes and materials copy their data.</summary>
         public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Clone(original, parent);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object { var c = Clone(original, null); var t = c is GameObject g ? g.transform : ((Component)c).transform; t.SetPositionAndRotation(position, rotation); return (T)c; }
         static Object Clone(Object o, Transform parent)
         {
             if (!o) throw new ArgumentException("The Object you want to instantiate is null.");
@@ -80,7 +78,6 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public bool activeSelf => active;
         public bool activeInHierarchy => active && (transform.parent == null || transform.parent.go.activeInHierarchy);
-        public bool CompareTag(string t) => tag == t;
         /// <summary>Sets the active flag; behaviours below get Awake/OnEnable/OnDisable as their active state changes.</summary>
         public void SetActive(bool value) { if (active == value) return; active = value; Behaviours.RefreshTree(transform); }
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
@@ -163,7 +160,6 @@ namespace UnityEngine
         public Transform transform => go?.transform;
         public override string name { get => go.name; set => go.name = value; }
         public string tag { get => go.tag; set => go.tag = value; }
-        public bool CompareTag(string t) => go.tag == t;
         public T GetComponent<T>() => go.GetComponent<T>();
         public Component GetComponent(Type t) => go.GetComponent(t);
         public T[] GetComponents<T>() => go.GetComponents<T>();
@@ -197,8 +193,8 @@ namespace UnityEngine
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => _parent == null ? ls : Vector3.Scale(_parent.lossyScale, ls);
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-        public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
-        public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
+        public Vector3 right => rotation * Vector3.right;
+        public Vector3 up => rotation * Vector3.up;
         /// <summary>Local point to world: scale, rotate, translate, then the same for each parent.</summary>
         public Vector3 TransformPoint(Vector3 p) { p = lp + lr * Vector3.Scale(ls, p); return _parent == null ? p : _parent.TransformPoint(p); }
         public Vector3 InverseTransformPoint(Vector3 p) { if (_parent != null) p = _parent.InverseTransformPoint(p); return Unscale(Quaternion.Inverse(lr) * (p - lp)); }
@@ -227,11 +223,8 @@ namespace UnityEngine
             var q = Quaternion.AngleAxis(angle, axis);
             if (s == Space.Self) lr = lr * q; else rotation = q * rotation;
         }
-        public void Rotate(Vector3 euler, Space s = Space.Self) { var q = Quaternion.Euler(euler); if (s == Space.Self) lr = lr * q; else rotation = q * rotation; }
-        public void Rotate(float x, float y, float z, Space s = Space.Self) => Rotate(new Vector3(x, y, z), s);
         public void LookAt(Vector3 target) => LookAt(target, Vector3.up);
         public void LookAt(Vector3 target, Vector3 worldUp) { var d = target - position; if (d != Vector3.zero) rotation = Quaternion.LookRotation(d, worldUp); }
-        public void LookAt(Transform target) => LookAt(target.position);
         /// <summary>Direct child by name (or a/b path), inactive ones included.</summary>
         public Transform Find(string n)
         {

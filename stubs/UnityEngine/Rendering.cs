@@ -130,7 +130,6 @@ namespace UnityEngine
             get { if (!instanced && mats.Length > 0 && mats[0] != null) { mats = (Material[])mats.Clone(); mats[0] = new Material(mats[0]) { name = mats[0].name + " (Instance)" }; instanced = true; } return sharedMaterial; }
             set { sharedMaterial = value; instanced = true; }
         }
-        public Material[] materials { get { _ = material; return sharedMaterials; } set => sharedMaterials = value; }
         /// <summary>World-space box around the mesh (a point at the position when there is none).</summary>
         public virtual Bounds bounds
         {
@@ -144,9 +143,7 @@ namespace UnityEngine
                 return b;
             }
         }
-        public void GetPropertyBlock(MaterialPropertyBlock b) => GetPropertyBlock(b, -1);
         public void GetPropertyBlock(MaterialPropertyBlock b, int index) { b.Clear(); if (blocks.TryGetValue(index, out var s)) b.CopyFrom(s); }
-        public void SetPropertyBlock(MaterialPropertyBlock b) => SetPropertyBlock(b, -1);
         public void SetPropertyBlock(MaterialPropertyBlock b, int index) { if (b == null) { blocks.Remove(index); return; } var s = new MaterialPropertyBlock(); s.CopyFrom(b); blocks[index] = s; }
     }
     public sealed class MeshRenderer : Renderer { }
@@ -208,7 +205,6 @@ namespace UnityEngine
         public void SetColor(string n, Color c) => props[n] = c;
         public Color GetColor(string n) => Get(n, Color.white);
         public void SetFloat(string n, float v) => props[n] = v;
-        public float GetFloat(string n) => Get(n, 0f);
         public void SetTexture(string n, Texture t) => props[n] = t;
         public Texture GetTexture(string n) => Get<Texture>(n, null);
         public void EnableKeyword(string k) => keywords.Add(k);
@@ -221,8 +217,6 @@ namespace UnityEngine
         public void SetColor(string n, Color c) => props[n] = c;
         public void SetFloat(string n, float v) => props[n] = v;
         public void SetTexture(string n, Texture t) => props[n] = t;
-        public Color GetColor(string n) => props.TryGetValue(n, out var v) && v is Color c ? c : default;
-        public float GetFloat(string n) => props.TryGetValue(n, out var v) && v is float f ? f : 0;
         public Texture GetTexture(string n) => props.TryGetValue(n, out var v) ? v as Texture : null;
         public void Clear() => props.Clear();
         internal void CopyFrom(MaterialPropertyBlock b) { foreach (var p in b.props) props[p.Key] = p.Value; }
@@ -297,7 +291,7 @@ namespace UnityEngine
     {
         public LightType type = LightType.Point;
         public Color color = Color.white;
-        public float intensity = 1, shadowStrength = 1, shadowBias = .05f, range = 10;
+        public float intensity = 1, shadowStrength = 1, shadowBias = .05f;
         public LightShadows shadows;
     }
 

@@ -46,7 +46,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object m) => Application.Log(m?.ToString() ?? "Null", "", LogType.Log);
         public static void LogError(object m) => Application.Log(m?.ToString() ?? "Null", Environment.StackTrace, LogType.Error);
     }
 
@@ -69,7 +68,6 @@ namespace UnityEngine
         public TextAsset(string text) { data = System.Text.Encoding.UTF8.GetBytes(text ?? ""); }
         internal TextAsset(byte[] bytes) { data = bytes; }
         public string text => System.Text.Encoding.UTF8.GetString(data.Length >= 3 && data[0] == 0xEF && data[1] == 0xBB && data[2] == 0xBF ? data.AsSpan(3) : data);
-        public byte[] bytes => (byte[])data.Clone();
         public override string ToString() => text;
     }
 
