@@ -5,12 +5,6 @@ using ZenneVik.RogueRacing;
 
 public class ProfileTests
 {
-    /// <summary>From the profiles screen: CREATE NEW DRIVER, the name typed in, CREATE DRIVER, SKIP FOR NOW (lands in the garage).</summary>
-    internal static void Create(PlayerSession s, string name)
-    {
-        s.Run("press CREATE NEW DRIVER"); s.Run("click 300 635"); s.Run("type " + name); s.Run("press CREATE DRIVER"); s.Run("press SKIP FOR NOW");
-    }
-
     [Fact]
     public void DriverIsCreatedEditedSelectedAndDeleted()
     {
@@ -22,7 +16,7 @@ public class ProfileTests
         Assert.True(s.Shows("Ada · Crimson Arrow")); Assert.True(s.Shows("texture [1255,60,630,855]"));
         var ada = Store.Read<PlayerData>("players.json").profiles.Single();
         Assert.Equal((2, false, 0f), (ada.portrait, ada.suitMatchesLivery, ada.suitTrim.r));
-        s.Run("press Back"); Create(s, "Bea");
+        s.Run("press Back"); s.Garage("Bea");
         // Edit in place: the second card, its Edit icon, a new name and character.
         s.Run("press Back"); s.Run("click 1190 500"); s.Run("press Edit driver"); s.Run("click 300 635"); s.Run("type rix"); s.Run("press DRIVER 4"); s.Run("press SAVE CHANGES");
         Assert.Equal("modes", rr.screen); Assert.True(s.Shows("Bearix · Owl Teal"));
@@ -43,7 +37,7 @@ public class ProfileTests
         Assert.StartsWith("press: no enabled control", s.Run("press CREATE DRIVER"));
         rr.profileName = "   "; rr.CommitDriver();
         Assert.Empty(rr.data.profiles); Assert.Equal("create-driver", rr.screen);
-        s.Run("press Back"); Create(s, "Ada"); s.Run("press Back"); Create(s, "Bea"); s.Run("press Back"); Create(s, "Cy"); s.Run("press Back");
+        s.Run("press Back"); s.Garage("Ada"); s.Run("press Back"); s.Garage("Bea"); s.Run("press Back"); s.Garage("Cy"); s.Run("press Back");
         Assert.True(s.Shows("3 DRIVER PROFILES")); Assert.StartsWith("press: no enabled", s.Run("press 3 DRIVER PROFILES"));
         rr.ConfigureDriverCreation(1, 1, 0); rr.profileName = "Dee"; rr.CommitDriver(); s.Run("wait 1");
         Assert.Equal(3, Store.Read<PlayerData>("players.json").profiles.Count); Assert.True(s.Shows("Three driver profiles maximum"));

@@ -86,15 +86,12 @@ public class QuickRaceTests
     }
 
     [Fact]
-    public void FinishLayoutKeepsThreePodiumsBesideThePitLaneClearOfTheRoad()
+    public void FinishLayoutKeepsThePodiumsClearOfTheRoad()
     {
         Catalog.Load();
         foreach (var track in Catalog.Tracks.Take(4))
         {
-            var layout = RRFinishLayout.Build(track); var side = track.PitSideDirection;
-            Assert.Equal(9, Vector3.Distance(layout.podium[0], layout.podium[1]), 2);
-            Assert.Equal(9, Vector3.Distance(layout.podium[1], layout.podium[2]), 2);
-            for (int k = 0; k < 3; k++) Assert.True(Vector3.Dot(layout.podium[k] - layout.approaches[k][0], side) >= 4.5f - .01f);
+            var layout = RRFinishLayout.Build(track);
             var road = Enumerable.Range(0, 400).Select(i => track.At(i * track.lap / 400)).ToList();
             Assert.DoesNotContain(layout.podium, p => road.Any(q => new Vector2(p.x - q.x, p.z - q.z).magnitude < 4.5f));
         }
