@@ -21,7 +21,7 @@ namespace UnityEngine
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             if (routine == null) throw new NullReferenceException("routine is null");
-            var co = new Coroutine { owner = this, root = routine }; co.stack.Push(routine);
+            var co = new Coroutine { owner = this }; co.stack.Push(routine);
             Behaviours.routines.Add(co); Behaviours.Step(co); return co;
         }
     }
@@ -29,7 +29,7 @@ namespace UnityEngine
     public class YieldInstruction { }
     public sealed class Coroutine : YieldInstruction
     {
-        internal MonoBehaviour owner; internal IEnumerator root; internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
+        internal MonoBehaviour owner; internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         internal bool done; internal int wait, frame; internal float until; internal Coroutine target;
     }
     public sealed class WaitForEndOfFrame : YieldInstruction { }

@@ -33,7 +33,7 @@ namespace UnityEngine
         static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
         internal static Vector2 at; // canvas point, top-left origin
         static Vector2 move, wheel;
-        /// <summary>Applies this frame's queued events: keys and buttons pressed/released in it, pointer, wheel, typed text.</summary>
+        /// <summary>Applies this frame's queued events: keys and buttons pressed/released in it, pointer, wheel.</summary>
         internal static void BeginFrame(IEnumerable<Event> events)
         {
             down.Clear(); up.Clear(); wheel = Vector2.zero; var from = at;
