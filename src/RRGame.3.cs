@@ -104,7 +104,7 @@ public partial class RRGame : MonoBehaviour
  public void SkipCooldown(){if(screen!="race"||sim==null||sim.state.tutorial||sim.state.racers[0].finished==0)return;skippingCooldown=true;paused=false;}
  public void AdvanceCooldown(float dt)
  {
-  if(paused||modal!=""||sim==null||sim.state.tutorial||sim.state.racers[0].finished==0)return;
+  if(paused||modal!=""||sim==null||sim.state.tutorial&&!sim.state.racers[0].dnf||sim.state.racers[0].finished==0)return;
   // A long frame is cut to 0.1 s so a hitch cannot release a burst of steps or world time.
   dt=Mathf.Clamp(dt,0,.1f);Racer player=sim.state.racers[0];
   // Each 0.1 on this clock buys one sim step. It fills at 2× normally, 20× after a DNF and 60×

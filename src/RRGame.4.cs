@@ -279,8 +279,9 @@ The GO pedal resolves one turn. Cars wait while you plan your next cards.", 23);
         // The checks assume a five-card pack that costs 60 from a cash balance of 100. The cards
         // that were added are then removed, and the old cash is restored before saving.
         int cash=Owner.cash,previousCards=Owner.owned.Count; Owner.cash=100;
-        if(CareerRules.Pack(profile,Owner,new RandomStream(417),true,"Mixed").Count!=5 || Owner.cash!=40 || Owner.owned.Count!=previousCards+5) throw new Exception("Pack purchase inventory/cash mismatch");
-        Owner.owned.RemoveRange(previousCards,5); Owner.cash=cash; Save();
+        bool packed=CareerRules.Pack(profile,Owner,new RandomStream(417),true,"Mixed").Count==5 && Owner.cash==40 && Owner.owned.Count==previousCards+5;
+        Owner.owned.RemoveRange(previousCards,Owner.owned.Count-previousCards); Owner.cash=cash; Save();
+        if(!packed) throw new Exception("Pack purchase inventory/cash mismatch");
         if(Owner.points==0 && (CanDevelop("straight")||CanDevelop("recharge"))) throw new Exception("Development enabled without points");
     }
     CareerDriver Owner=>profile?.run?.drivers?.FirstOrDefault(d=>d!=null&&d.id==profile.id);

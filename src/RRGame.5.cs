@@ -32,7 +32,7 @@ void DecorateUI(){Panel(new Rect(20,20,310,1030),.94f);Text(new Rect(40,45,270,6
 string[]n={"TREE","HOUSE","BARRIER","GRANDSTAND","LAMP","GARAGE","TYRE WALL","MARSHAL POST","GANTRY","SERVICE TROLLEY","WORKSHOP TABLE","OAK TREE","BIRCH TREE","POPLAR TREE","SCOTS PINE","SPRUCE TREE"};sceneryScroll=GUI.BeginScrollView(new Rect(35,135,285,420),sceneryScroll,new Rect(0,0,260,n.Length*65),false,true);for(int i=0;i<n.Length;i++)if(Button(new Rect(0,i*65,255,58),n[i],true))sceneryKind=i;GUI.EndScrollView();
 if(Button(new Rect(45,570,260,65),"UNDO PLACEMENT",true)&&decorations.Count>0){decorations.RemoveAt(decorations.Count-1);RebuildDecoration();}
 // The file holds the live decorations list rather than a copy.
-if(Button(new Rect(45,665,260,65),"SAVE LAYOUT",true)){Store.Write("decoration-"+trackId+".json",new DecorationFile{track=trackId,items=decorations});notice="Scenery layout saved.";}
+if(Button(new Rect(45,665,260,65),"SAVE LAYOUT",true))notice=Store.Write("decoration-"+trackId+".json",new DecorationFile{track=trackId,items=decorations})?"Scenery layout saved.":Store.Error+".";
 if(Button(new Rect(45,750,260,65),"LOAD LAYOUT",true)){decorations=Store.Read<DecorationFile>("decoration-"+trackId+".json").items;RebuildDecoration();}
 if(Button(new Rect(45,920,260,65),profile.onboardingPending?"FINISH LIVERY FIRST":"← GARAGE",!profile.onboardingPending))Go("modes");
 Text(new Rect(420,30,1300,80),"Click the field to place scenery · Right-drag rotates · WASD moves · Scroll zooms\nPieces stay clear of the road. Your current racing tracks are unchanged.",21);

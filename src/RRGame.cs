@@ -15,7 +15,7 @@ public float settingsOpen;Vector2 dragDeckStart;bool deckDragging;
 public Livery editedLivery;Texture2D displayTick;Livery driverLivery;int colorPart;public Rect LastGoRect;Color suitBody,suitTrim;
      GUIStyle textStyle,titleStyle,buttonStyle,smallStyle,cardStyle;Texture2D white;
 Vector2 virtualMouse,uiOffset;float sx,sy;GUIStyle panelStyle;RRCarPortrait carPortrait;bool chipHeld;Rect chipSource;Vector2 chipHotspot;RaceSimulation riskPreview;Vector2 cardChoiceScroll;
-     LineRenderer trainingLine;
+     LineRenderer trainingLine;Material trainingMaterial;
 float finishStepClock,autoFinish;public RRAudio audio;public bool ValidationMode;public System.Action<string> OnMilestone;
 RaceSimulation highlightWorld;int highlightIndex;float highlightSource,highlightElapsed;bool highlightPaused;int highlightFrame;Transform[] highlightCars;
 Texture2D glassNormal,glassHover,glassDown;bool editingCareer;int sceneryKind;Vector2 sceneryScroll;

@@ -66,7 +66,8 @@ namespace ZenneVik.RogueRacing
             // here.
             Vector2Int startCell=new Vector2Int(draft.pieces[0].q+2,draft.pieces[0].r);DrawStartArea(startCell);if(camera==null){camera=new GameObject("Hex creator camera").AddComponent<Camera>();camera.transform.SetParent(transform);camera.nearClipPlane=.03f;camera.farClipPlane=700;camera.orthographic=true;camera.cullingMask=~((1<<9)|(1<<10)|(1<<11)|(1<<12));camera.clearFlags=CameraClearFlags.SolidColor;camera.backgroundColor=new Color(.035f,.05f,.07f);var light=new GameObject("Editor light").AddComponent<Light>();light.transform.SetParent(transform);light.type=LightType.Directional;light.intensity=1;light.transform.rotation=Quaternion.Euler(65,20,0);}UpdateCamera();
         }
-        Material Flat(Color color){var material=new Material(Resources.Load<Material>("UnlitEditor"));material.color=color;return material;}
+        readonly Dictionary<Color,Material> flats=new Dictionary<Color,Material>();
+        Material Flat(Color color){if(flats.TryGetValue(color,out var material))return material;material=new Material(Resources.Load<Material>("UnlitEditor"));material.color=color;return flats[color]=material;}
         /// <summary>
         /// The kerb profile is sorted by x so the left side, where side is -1, is also laid out
         /// left to right.
@@ -166,7 +167,7 @@ namespace ZenneVik.RogueRacing
             game.Panel(new Rect(15,15,320,1050));game.Text(new Rect(35,35,280,70),"HEX CREATOR",28);string[] names={"STRAIGHT","LEFT SWEEP","RIGHT SWEEP","LEFT TIGHT","RIGHT TIGHT"};int[] kinds={0,-1,1,-2,2};
             for(int i=0;i<5;i++){Rect b=new Rect(35,140+i*70,280,60);Color oldColor=GUI.backgroundColor;if(pending==kinds[i]&&moving<0)GUI.backgroundColor=new Color(.35f,.95f,.8f);game.Button(b,"             "+names[i]);GUI.backgroundColor=oldColor;GUI.DrawTexture(new Rect(b.x+5,b.y+3,92,54),Thumbnail(kinds[i]),ScaleMode.ScaleToFit);}
             if(game.Button(new Rect(35,525,130,50),"UNDO"))Undo();if(game.Button(new Rect(180,525,130,50),"REDO"))Redo();
-            if(game.Button(new Rect(35,600,275,55),"SAVE DRAFT")){Store.Write("hex-track-draft-v1.json",draft);status="Draft saved.";}
+            if(game.Button(new Rect(35,600,275,55),"SAVE DRAFT"))status=Store.Write("hex-track-draft-v1.json",draft)?"Draft saved.":Store.Error+".";
             // A loaded draft replaces the current one unless validation reports an unsupported
             // file or invalid tiles.
             if(game.Button(new Rect(35,670,275,55),"LOAD DRAFT")){var d=Store.Read<HexDraft>("hex-track-draft-v1.json");string reason=Validate(d);if(d!=null&&d.pieces!=null&&d.pieces.Count>=5&&!reason.Contains("invalid")&&!reason.Contains("Unsupported")){Remember();draft=d;Rebuild();status=reason;}}

@@ -24,9 +24,9 @@ namespace ZenneVik.RogueRacing
             // Begin creates no verifier, so the game can be driven by hand.
             enabledVerification = Environment.GetEnvironmentVariable("RR_UNITY_MANUAL") != "1";
             string outputDirectory = Environment.GetEnvironmentVariable("RR_UNITY_VERIFY_DIR");
-            // The save path and the error log are only redirected when an output directory is
-            // given.
-            if (string.IsNullOrEmpty(outputDirectory)) return;
+            // The save path and the error log are only redirected, and the verifier only created,
+            // when an output directory is given.
+            if (string.IsNullOrEmpty(outputDirectory)) { enabledVerification = false; return; }
             Directory.CreateDirectory(outputDirectory);
             // Profile saves go under the output directory, so a verification run never reads or
             // overwrites the regular player save.

@@ -97,7 +97,7 @@ namespace ZenneVik.RogueRacing
             if (trainingLine!=null) Object.Destroy(trainingLine.gameObject);
             trainingLine=new GameObject("Tutorial yellow GO distance").AddComponent<LineRenderer>();
             trainingLine.transform.SetParent(world.root,false); trainingLine.useWorldSpace=false;
-            trainingLine.startWidth=trainingLine.endWidth=.13f; trainingLine.sharedMaterial=new Material(Shader.Find("Sprites/Default")){color=new Color(1,.86f,.04f)};
+            trainingLine.startWidth=trainingLine.endWidth=.13f; trainingLine.sharedMaterial=trainingMaterial!=null?trainingMaterial:trainingMaterial=new Material(Shader.Find("Sprites/Default")){color=new Color(1,.86f,.04f)};
             // Resetting the cached turn forces the new line to be computed on the next check.
             trainingPreviewTurn=-1;
         }

@@ -868,6 +868,7 @@ public class RRWorld : MonoBehaviour {
 		replayPresentation=false;
 		// Destroy is deferred to the end of the frame, so old objects remain until then.
 		foreach(Transform t in transform)Destroy(t.gameObject);
+		foreach(var mirror in new[]{mirrorLeft,mirrorRight})if(mirror!=null){mirror.Release();Destroy(mirror);}
 		cars.Clear();finishMotions.Clear();pitMotions.Clear();serviceLights.Clear();displayed.Clear();orientations.Clear();ceremony=false;
 		simulation=null;root=null;PreviewCar=null;
 	}

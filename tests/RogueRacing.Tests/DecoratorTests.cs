@@ -23,5 +23,7 @@ public class DecoratorTests
         s.Run("press UNDO PLACEMENT"); Assert.Equal(0, Props());
         s.Run("press LOAD LAYOUT"); Assert.Equal(1, Props());
         Assert.Equal(4, ZenneVik.RogueRacing.Store.Read<ZenneVik.RogueRacing.RRGame.DecorationFile>("decoration-" + Game.RR.trackId + ".json").items[0].kind);
+        string file = ZenneVik.RogueRacing.Store.PathFor("decoration-" + Game.RR.trackId + ".json"); System.IO.File.Delete(file); System.IO.Directory.CreateDirectory(file);
+        s.Run("press SAVE LAYOUT"); Assert.True(s.Shows("Could not save decoration-")); // a failed write is not shown as saved
     }
 }

@@ -69,9 +69,10 @@ public class QuickRaceTests
         s.Run("key Escape"); Assert.True(g.paused && s.Shows("RACE PAUSED"));
         string before = Saved(g); s.Frames(700); Assert.Equal(before, Saved(g));
         s.Run("press DISPLAY SETTINGS"); Assert.True(s.Shows("RACE DISPLAY SETTINGS")); s.Run("press RETURN TO RACE"); Assert.False(g.paused);
-        s.Run("key Escape"); var me = g.sim.state.racers[0]; int turn = g.sim.state.turn; var hand = string.Join(",", me.hand);
+        s.Run("key Escape"); var me = g.sim.state.racers[0]; int turn = g.sim.state.turn; var hand = string.Join(",", me.hand); var mirror = g.world.mirrorLeft;
         Assert.StartsWith("pressed", s.Run("press SAVE & GARAGE")); Assert.Equal("modes", g.screen);
         Assert.StartsWith("pressed", s.Run("press CONTINUE SAVED RACE")); s.Frames(2);
+        Assert.True(mirror == null && g.world.mirrorLeft != null); // the old race's mirror texture is released with its world
         Assert.Equal("race", g.screen); Assert.Equal(turn, g.sim.state.turn); Assert.Equal(hand, string.Join(",", g.sim.state.racers[0].hand));
     }
 
@@ -83,6 +84,17 @@ public class QuickRaceTests
         Assert.StartsWith("pressed", s.Run("press TEST DRIVE LOOP")); Assert.Equal("race", g.screen);
         g.SaveRace(); Assert.Same(g.sim.state, g.data.testRace);
         var saved = Store.Read<PlayerData>("players.json"); Assert.Equal(race, JsonUtility.ToJson(saved.race)); Assert.NotNull(saved.testRace);
+    }
+
+    [Fact]
+    public void CornerTakenWithinItsLimitLeavesNoFasterThanTheLimit()
+    {
+        var sim = RaceSimulation.New(1, 3, 3, CareerRules.NewProfile("Ada")); var me = sim.state.racers[0];
+        sim.state.racers.RemoveRange(1, sim.state.racers.Count - 1);
+        var corner = sim.track.corners[0]; me.pos = sim.track.Entry(corner) - .5f; me.grip = 5; me.speed = me.targetSpeed = (corner.max - 1) / 1.1f;
+        sim.Step(.01f);
+        Assert.Single(me.checks); // the corner was judged
+        Assert.InRange(sim.Effective(me), corner.min, corner.max);
     }
 
     [Fact]

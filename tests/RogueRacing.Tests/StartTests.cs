@@ -41,4 +41,13 @@ public class StartTests
         Assert.Equal("PASS", File.ReadLines(Path.Combine(folder, "verification.txt")).First());
         Assert.False(File.Exists(Path.Combine(folder, "runtime-errors.txt")));
     }
+
+    [Fact]
+    public void VerifyFlagsWithoutAnOutputFolderLeaveThePlayersSaveAlone()
+    {
+        string config = Path.Combine(Path.GetTempPath(), "rr-tests", Guid.NewGuid().ToString("N"));
+        Game.Play("", "press ENTER GARAGE\npress CREATE NEW DRIVER\nclick 330 635\ntype Ada\npress CREATE DRIVER\npress SKIP FOR NOW\nquit\n", ("XDG_CONFIG_HOME", config));
+        Game.Play("--rr-verify", "wait 120\nquit\n", ("XDG_CONFIG_HOME", config), ("RR_UNITY_VERIFY", "1"));
+        Assert.Contains("\"name\":\"Ada\"", File.ReadAllText(Path.Combine(config, "unity3d", "ZenneVik", "Rogue Racing Unity", "players.json")));
+    }
 }

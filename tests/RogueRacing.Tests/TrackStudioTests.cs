@@ -78,5 +78,8 @@ public class TrackStudioTests
         File.WriteAllText(hex.importPath = Path.Combine(dir, "other.json"), "{\"schema\":\"svg\"}");
         s.Run("press IMPORT JSON"); Assert.True(s.Shows("Import failed: Unsupported hex file."));
         Assert.Equal(20, hex.draft.pieces.Count);
+        s.Run("press SAVE DRAFT"); Assert.True(s.Shows("Draft saved."));
+        File.Delete(Store.PathFor("hex-track-draft-v1.json")); Directory.CreateDirectory(Store.PathFor("hex-track-draft-v1.json"));
+        s.Run("press SAVE DRAFT"); Assert.True(s.Shows("Could not save hex-track-draft-v1.json"));
     }
 }

@@ -36,6 +36,17 @@ public class TutorialTests
     }
 
     [Fact]
+    public void ConcededTutorialFinishesTheFieldAndOpensTheResults()
+    {
+        var s = Game.Start().NewDriver();
+        s.Run("press START TUTORIAL"); s.Run("press UNDERSTOOD"); s.Run("key Escape");
+        Assert.StartsWith("pressed", s.Run("press CONCEDE RACE"));
+        for (int i = 0; i < 2000 && Game.RR.modal != "RACE RESULTS"; i++) s.Frames(1);
+        Assert.Equal("RACE RESULTS", Game.RR.modal); Assert.True(Game.RR.sim.state.complete);
+        Assert.False(Game.RR.profile.tutorialComplete);
+    }
+
+    [Fact]
     public void SkipGoesToTheGarageAndSettingsReplaysTheTutorial()
     {
         var s = Game.Start().NewDriver();
