@@ -130,22 +130,22 @@ public partial class RRGame : MonoBehaviour {
         displayTick=new Texture2D(32,32,TextureFormat.RGBA32,false);displayTick.filterMode=FilterMode.Bilinear;
         // Rows are flipped so y grows upward, the way texture rows are stored.
         for(int y=0;y<32;y++)for(int x=0;x<32;x++){var p=new Vector2(x,31-y);
-            float d=Mathf.Min(hz(p,new Vector2(6,16),new Vector2(13,24)),hz(p,new Vector2(13,24),new Vector2(26,7)));
+            float d=Mathf.Min(SegmentDistance(p,new Vector2(6,16),new Vector2(13,24)),SegmentDistance(p,new Vector2(13,24),new Vector2(26,7)));
             // Alpha fades with the distance from the two tick strokes, giving soft edges about two
             // pixels wide.
             displayTick.SetPixel(x,y,new Color(.7f,1,.3f,Mathf.Clamp01(2.2f-d)));}
         displayTick.Apply();return displayTick;
     }
     void DisplayControls(Rect r){
-        var b=new bp{r=r,pf=this};
-        data.settings.fullscreen=ia(0,"Fullscreen","Fill the display, or play in a window.",data.settings.fullscreen,true,ref b);
-        data.settings.shadows=ia(78,"Shadows","Cars and scenery cast shadows. Turning this off reduces graphics work.",data.settings.shadows,true,ref b);
+        var b=new ToggleRows{r=r,game=this};
+        data.settings.fullscreen=ToggleRow(0,"Fullscreen","Fill the display, or play in a window.",data.settings.fullscreen,true,ref b);
+        data.settings.shadows=ToggleRow(78,"Shadows","Cars and scenery cast shadows. Turning this off reduces graphics work.",data.settings.shadows,true,ref b);
         // Soft shadows can only be changed while shadows are on.
-        data.settings.softShadows=ia(156,"Soft shadow edges","Soften shadow edges; available when shadows are on.",data.settings.softShadows,data.settings.shadows,ref b);
-        data.settings.smoothEdges=ia(234,"Smoother edges","Reduce jagged edges on the cars, fences and track (4× anti-aliasing).",data.settings.smoothEdges,true,ref b);
-        data.settings.sharpSurfaces=ia(312,"Sharper road textures","Keep surfaces sharper when viewed at an angle.",data.settings.sharpSurfaces,true,ref b);
-        data.settings.distantDetail=ia(390,"Detailed distant scenery","Keep detailed scenery models visible farther away.",data.settings.distantDetail,true,ref b);
-        data.settings.vsync=ia(468,"Match display refresh","Reduce screen tearing by matching the display refresh rate.",data.settings.vsync,true,ref b);
+        data.settings.softShadows=ToggleRow(156,"Soft shadow edges","Soften shadow edges; available when shadows are on.",data.settings.softShadows,data.settings.shadows,ref b);
+        data.settings.smoothEdges=ToggleRow(234,"Smoother edges","Reduce jagged edges on the cars, fences and track (4× anti-aliasing).",data.settings.smoothEdges,true,ref b);
+        data.settings.sharpSurfaces=ToggleRow(312,"Sharper road textures","Keep surfaces sharper when viewed at an angle.",data.settings.sharpSurfaces,true,ref b);
+        data.settings.distantDetail=ToggleRow(390,"Detailed distant scenery","Keep detailed scenery models visible farther away.",data.settings.distantDetail,true,ref b);
+        data.settings.vsync=ToggleRow(468,"Match display refresh","Reduce screen tearing by matching the display refresh rate.",data.settings.vsync,true,ref b);
         // Resolution, display settings and the save happen only when a control has changed, not
         // every frame.
         if(b.changed){

@@ -119,16 +119,16 @@ if(Button(new Rect(1480,700,360,70),"SAVE DECK  →",editDeck.Count>=5&&editDeck
 /// <summary>
 /// Draw state for the display checkboxes; changed is set when any row is toggled.
 /// </summary>
-struct bp{public Rect r;public RRGame pf;public bool changed;}
+struct ToggleRows{public Rect r;public RRGame game;public bool changed;}
 /// <summary>
 /// One checkbox row at y inside b.r: a tick box, the label and its help line. A locked row is
 /// greyed and cannot be toggled.
 /// </summary>
-static bool ia(float y,string label,string help,bool value,bool enabled,ref bp b){var g=b.pf;var row=new Rect(b.r.x,b.r.y+y,b.r.width,70);var box=new Rect(row.x,row.y+10,36,36);g.Rect(box,new Color(.1f,.15f,.17f,enabled?1:.4f));if(value)GUI.DrawTexture(box,g.DisplayTick());g.Text(new Rect(row.x+54,row.y,row.width-54,32),label,21,enabled?(Color?)null:Color.gray);g.Text(new Rect(row.x+54,row.y+32,row.width-54,40),help,15,new Color(.6f,.66f,.68f));bool old=GUI.enabled;GUI.enabled=old&&enabled;if(GUI.Button(row,new GUIContent("",label),GUIStyle.none)){value=!value;b.changed=true;}GUI.enabled=old;return value;}
+static bool ToggleRow(float y,string label,string help,bool value,bool enabled,ref ToggleRows b){var g=b.game;var row=new Rect(b.r.x,b.r.y+y,b.r.width,70);var box=new Rect(row.x,row.y+10,36,36);g.Rect(box,new Color(.1f,.15f,.17f,enabled?1:.4f));if(value)GUI.DrawTexture(box,g.DisplayTick());g.Text(new Rect(row.x+54,row.y,row.width-54,32),label,21,enabled?(Color?)null:Color.gray);g.Text(new Rect(row.x+54,row.y+32,row.width-54,40),help,15,new Color(.6f,.66f,.68f));bool old=GUI.enabled;GUI.enabled=old&&enabled;if(GUI.Button(row,new GUIContent("",label),GUIStyle.none)){value=!value;b.changed=true;}GUI.enabled=old;return value;}
 /// <summary>
 /// Distance from p to the segment a–b.
 /// </summary>
-static float hz(Vector2 p,Vector2 a,Vector2 b){var e=b-a;return (p-a-e*Mathf.Clamp01(Vector2.Dot(p-a,e)/e.sqrMagnitude)).magnitude;}
+static float SegmentDistance(Vector2 p,Vector2 a,Vector2 b){var e=b-a;return (p-a-e*Mathf.Clamp01(Vector2.Dot(p-a,e)/e.sqrMagnitude)).magnitude;}
 /// <summary>
 /// Writes players.json; a failure opens the SAVE FAILED modal with the reason.
 /// </summary>
