@@ -84,8 +84,6 @@ public class RRWorld : MonoBehaviour {
 		foreach(var glass in car.GetComponentsInChildren<Transform>().Where(t => t.name.StartsWith("Mirror_glass_")).ToArray()) {
 			var renderers = glass.GetComponentsInChildren<Renderer>();
 			if(renderers.Length == 0) continue;
-			var area = renderers[0].bounds;
-			foreach(var renderer in renderers) area.Encapsulate(renderer.bounds);
 			foreach(var renderer in renderers) renderer.enabled = false;
 			// Bounds of the glass in car space, so UVs and bezel follow the car's own axes.
 			var low = Vector3.one * float.MaxValue;
@@ -157,10 +155,9 @@ public class RRWorld : MonoBehaviour {
 		}
 		var player = simulation.state.racers[0];
 		nextCornerLine.enabled = view != 1 && !ceremony && !simulation.track.OnFinalStraight(player.pos);
-		float distance;
 		// Looking just past the current position stops the corner the car sits on from counting as
 		// next.
-		var corner = simulation.track.Next(player.pos + 0.001f, out distance);
+		var corner = simulation.track.Next(player.pos + 0.001f, out _);
 		// The highlight runs just above the asphalt from corner entry to corner exit.
 		float start = simulation.track.Entry(corner), arc = Mathf.Repeat(corner.exit - corner.entry, simulation.track.lap);
 		for(int i = 0; i < 31; i++) { var p = simulation.track.At(start + arc * i / 30f, 2.2f); p.y = 0.13f; nextCornerLine.SetPosition(i, p); }
@@ -219,15 +216,15 @@ public class RRWorld : MonoBehaviour {
 	public Transform EnvironmentProp(string name, Vector3 position, float angle = 0, float scale = .335f) {
 		var prefab = Resources.Load<GameObject>("Environment/"+name);
 		if(prefab == null) throw new Exception("Missing environment asset: "+name);
-		var root = new GameObject(name).transform;
-		root.SetParent(this.root, false);
-		UnityEngine.Object.Instantiate(prefab, root);
-		root.localPosition = position;
-		root.localRotation = Quaternion.Euler(0, angle, 0);
+		var prop = new GameObject(name).transform;
+		prop.SetParent(root, false);
+		UnityEngine.Object.Instantiate(prefab, prop);
+		prop.localPosition = position;
+		prop.localRotation = Quaternion.Euler(0, angle, 0);
 		// Props default to 0.335, the same scale as the cars.
-		root.localScale = Vector3.one * scale;
-		if(name == "Grandstand") RRCrowd.Populate(root);
-		return root;
+		prop.localScale = Vector3.one * scale;
+		if(name == "Grandstand") RRCrowd.Populate(prop);
+		return prop;
 	}
 	bool SceneryClear(Vector3 p, float radius) {
 		if(!FinishAreaClear(p, radius)) return false;
@@ -381,7 +378,7 @@ public class RRWorld : MonoBehaviour {
 		// starts.
 		if(racer.finished == 0 || racer.dnf || simulation.state.tutorial || ceremony) return;
 		// Finish moves play at double speed.
-		dt *= 2f;
+		dt *= CooldownSpeed;
 		var track = simulation.track;
 		// A finished car keeps its ordinary motion until its displayed position reaches the finish
 		// line.
@@ -420,7 +417,7 @@ public class RRWorld : MonoBehaviour {
 			int stop = order < 3 ? 90 : Mathf.RoundToInt((.25f+(racer.team % 6)*.1f)*120);
 			motion.path = fullPath.Take(stop+1).ToList();
 			var bay = motion.path.Last();
-			var fast = (bay - motion.path[motion.path.Count - 2]).normalized;
+			var bayDirection = (bay - motion.path[motion.path.Count - 2]).normalized;
 			var side = track.PitSideDirection;
 			if(order < 3) {
 				// Podium finishers follow their reserved approach and climb the ramp onto their step.
@@ -437,8 +434,8 @@ public class RRWorld : MonoBehaviour {
 				var teammates = simulation.state.racers.Where(r => r.team==racer.team).ToList();
 				var rank=teammates.IndexOf(racer);
 				// Teammates park 0.65 either side of the bay point, 2.5 units towards the garages.
-				var target = fullPath[stop] + side * 2.5f + fast * (rank==0?-.65f:.65f);
-				AppendFinishCurve(motion.path, bay, bay + fast * .8f, target - side * .8f, target);
+				var target = fullPath[stop] + side * 2.5f + bayDirection * (rank==0?-.65f:.65f);
+				AppendFinishCurve(motion.path, bay, bay + bayDirection * .8f, target - side * .8f, target);
 			}
 			motion.lengths = new float[motion.path.Count];
 			for(int i = 1; i < motion.path.Count; i++) motion.lengths[i] = motion.lengths[i-1] + Vector3.Distance(motion.path[i-1], motion.path[i]);
@@ -579,8 +576,8 @@ public class RRWorld : MonoBehaviour {
 			// The service crew stands at the bay, facing along the pit lane.
 			var crew=new GameObject("Service crew "+racer.name);crew.transform.SetParent(root,false);
 			crew.transform.localPosition=motion.bay;
-			RRPitRoute.Sample(path,lengths,motion.bayDistance,out var fast);
-			crew.transform.localRotation=Quaternion.LookRotation(fast,Vector3.up);
+			RRPitRoute.Sample(path,lengths,motion.bayDistance,out var bayTangent);
+			crew.transform.localRotation=Quaternion.LookRotation(bayTangent,Vector3.up);
 			motion.crew=crew.AddComponent<RRServiceCrew>();
 			motion.crew.Build(liveries[racer.team % liveries.Count].body);
 		}
@@ -686,13 +683,13 @@ public class RRWorld : MonoBehaviour {
 		}
 		for(int rank=0;rank<order.Count;rank++) {
 			int i=simulation.state.racers.IndexOf(order[rank]);
-			float lane=rank==0?0:rank==1?-3.2f:3.2f;
+			float offset=rank==0?0:rank==1?-3.2f:3.2f;
 			// Each podium car starts 0.65 s after the one above and takes 3 s.
 			float height=PodiumHeight(rank),elapsed=Mathf.Clamp01((ceremonyClock-rank*.65f)/3);
 			float distance=Mathf.Lerp(7,0,Mathf.SmoothStep(0,1,elapsed));
 			// The car climbs from 4.95 to 1.35 units out, the length of the 3.6 ramp.
 			float up=height*Mathf.Clamp01((4.95f-distance)/3.6f);
-			var ramp=basePosition+direction*lane;
+			var ramp=basePosition+direction*offset;
 			cars[i].localPosition=ramp+normal*distance+Vector3.up*(up+.065f);
 			// The car tilts by the ramp angle only while on the slope.
 			cars[i].localRotation=Quaternion.LookRotation(-normal)*Quaternion.Euler(distance>1.35f&&distance<4.95f?-Mathf.Atan2(height,3.6f)*Mathf.Rad2Deg:0,0,0);
@@ -744,14 +741,14 @@ public class RRWorld : MonoBehaviour {
 		var d = roadSamples.Count == 0 ? 10 : roadSamples.Min(q => new Vector2(p.x-q.x,p.z-q.z).sqrMagnitude);
 		if(pitSamples.Count > 0) d = Mathf.Min(d, pitSamples.Min(q => new Vector2(p.x-q.x,p.z-q.z).sqrMagnitude));
 		// Noise fades in from 3.2 to 8.2 units away from road or pit lane.
-		float travel = Mathf.SmoothStep(0,1,(Mathf.Sqrt(d)-3.2f)/5f);
+		float noiseBlend = Mathf.SmoothStep(0,1,(Mathf.Sqrt(d)-3.2f)/5f);
 		// Distance to the pit lane alone; 100 when there is no pit lane, so the pit term never
 		// holds hills back.
-		float hexHeight=pitSamples.Count==0?100:Mathf.Sqrt(pitSamples.Min(q=>new Vector2(p.x-q.x,p.z-q.z).sqrMagnitude));
+		float pitDistance=pitSamples.Count==0?100:Mathf.Sqrt(pitSamples.Min(q=>new Vector2(p.x-q.x,p.z-q.z).sqrMagnitude));
 		// Hills appear only 6 to 12 units from any road and 6.5 to 11.5 units from the pit lane,
 		// so both stay level.
-		float mass = Mathf.SmoothStep(0,1,(Mathf.Sqrt(d)-6f)/6f)*Mathf.SmoothStep(0,1,(hexHeight-6.5f)/5f);
-		return -.035f + travel*(.06f+.12f*Mathf.PerlinNoise(p.x*.075f+10,p.z*.075f+10)) + mass*HexHillHeight(p);
+		float hillBlend = Mathf.SmoothStep(0,1,(Mathf.Sqrt(d)-6f)/6f)*Mathf.SmoothStep(0,1,(pitDistance-6.5f)/5f);
+		return -.035f + noiseBlend*(.06f+.12f*Mathf.PerlinNoise(p.x*.075f+10,p.z*.075f+10)) + hillBlend*HexHillHeight(p);
 	}
 	public Transform Strip(string name, IList<Vector3> path, Vector2[] profile, Material[] materials, float alternate=0, bool closed=false, Func<Vector3,bool> include=null) {
 		var v=new List<Vector3>();var uvs=new List<Vector2>();var colors=new List<Color>();var tris=materials.Select(_=>new List<int>()).ToArray();float arc=0;
@@ -1011,7 +1008,7 @@ public class RRWorld : MonoBehaviour {
 			cameraMain.orthographic=false;cameraMain.fieldOfView=78;cameraMain.nearClipPlane=.015f;
 			var cockpit=car.GetComponentsInChildren<Transform>().FirstOrDefault(t=>t.name=="Cockpit_Camera_Anchor");
 			Vector3 eye=cockpit!=null?cockpit.position:car.position+Vector3.up;
-			cameraMain.transform.position=eye + car.TransformVector(new Vector3(0,.14f,0));Vector3 ahead=car.forward;Vector3 direction=Quaternion.AngleAxis(look,Vector3.up)*ahead;
+			cameraMain.transform.position=eye + car.TransformVector(new Vector3(0,.14f,0));Vector3 direction=Quaternion.AngleAxis(look,Vector3.up)*car.forward;
 			cameraMain.transform.rotation=Quaternion.LookRotation((direction+Vector3.down*.18f).normalized,Vector3.up);
 			leftMirror.enabled=rightMirror.enabled=true;
 			for(int side=0;side<2;side++){
