@@ -71,7 +71,7 @@ namespace ZenneVik.RogueRacing
             // The review modes exclude each other, and the first matching variable wins. Each one
             // writes the PASS file only if its routine finished without throwing and no runtime
             // error was logged.
-            if (Environment.GetEnvironmentVariable("RR_RELEASE_REVIEW") == "1") { yield return VerifyRelease023(game); if (RRRuntimeVerifier.runtimeErrorCount > 0) throw new Exception("Runtime errors: " + RRRuntimeVerifier.runtimeErrorCount); File.WriteAllText(Path.Combine(output, "verification.txt"), "PASS\n" + string.Join("\n", checks)); Application.Quit(0); yield break; }
+            if (Environment.GetEnvironmentVariable("RR_RELEASE_REVIEW") == "1") { yield return VerifyRelease(game); if (RRRuntimeVerifier.runtimeErrorCount > 0) throw new Exception("Runtime errors: " + RRRuntimeVerifier.runtimeErrorCount); File.WriteAllText(Path.Combine(output, "verification.txt"), "PASS\n" + string.Join("\n", checks)); Application.Quit(0); yield break; }
             if (Environment.GetEnvironmentVariable("RR_HIGHLIGHTS_REVIEW") == "1") { yield return VerifyBroadcastHighlights(game); if (RRRuntimeVerifier.runtimeErrorCount > 0) throw new Exception("Runtime errors: " + RRRuntimeVerifier.runtimeErrorCount); File.WriteAllText(Path.Combine(output, "verification.txt"), "PASS\n" + string.Join("\n", checks)); Application.Quit(0); yield break; }
             if (Environment.GetEnvironmentVariable("RR_PANORAMA_REVIEW") == "1") { yield return VerifyPanorama(game); if (RRRuntimeVerifier.runtimeErrorCount > 0) throw new Exception("Runtime errors: " + RRRuntimeVerifier.runtimeErrorCount); File.WriteAllText(Path.Combine(output, "verification.txt"), "PASS\n" + string.Join("\n", checks)); Application.Quit(0); yield break; }
             if (Environment.GetEnvironmentVariable("RR_STORY_REVIEW") == "1") { yield return VerifyStoryPilot(game); if (RRRuntimeVerifier.runtimeErrorCount > 0) throw new Exception("Runtime errors: " + RRRuntimeVerifier.runtimeErrorCount); File.WriteAllText(Path.Combine(output, "verification.txt"), "PASS\n" + string.Join("\n", checks)); Application.Quit(0); yield break; }
@@ -204,8 +204,8 @@ namespace ZenneVik.RogueRacing
             // A point on the wheel is projected to the screen and cast back onto the wheel plane.
             // It must land within 1 mm of where it started, or pointer hits would miss.
             var head = game.world.hudWheel.assembly.TransformPoint(new Vector3(0, .075f, -.05f));
-            Vector3 viewport = game.world.hudWheel.displayCamera.WorldToScreenPoint(head);
-            var pointerRay = game.world.hudWheel.displayCamera.ScreenPointToRay(viewport);
+            Vector3 screenPoint = game.world.hudWheel.displayCamera.WorldToScreenPoint(head);
+            var pointerRay = game.world.hudWheel.displayCamera.ScreenPointToRay(screenPoint);
             var displayPlane = new Plane(-game.world.hudWheel.assembly.forward, head);
             if (!displayPlane.Raycast(pointerRay, out float rayDistance) || Vector3.Distance(pointerRay.GetPoint(rayDistance), head) > .001f) throw new Exception("Wheel pointer projection mismatch");
             checks.Add("Wheel selection/play/one-refresh control paths and projected pointer alignment");
@@ -273,7 +273,7 @@ namespace ZenneVik.RogueRacing
             var loaded = Store.Read<PlayerData>("players.json");
             // The start position is taken from the file on disk, so the check after resume proves
             // the saved data restores it.
-            Single before = loaded.race.racers[0].pos;
+            float before = loaded.race.racers[0].pos;
             game.Go("modes");
             game.data = loaded;
             game.ResumeRace();
@@ -474,19 +474,19 @@ namespace ZenneVik.RogueRacing
 
             // Seed 12345 makes this race deterministic. The same seed below gives a fresh race to
             // compare against.
-            RaceSimulation races = RaceSimulation.New(game.sim.state.track, 3, 1, game.profile, false, false, 12345);
-            Racer pit = races.state.racers[0];
-            pit.hand = new System.Collections.Generic.List<string> { "Pit Preparation", "Accelerate 20", "Pit Preparation" };
+            RaceSimulation race = RaceSimulation.New(game.sim.state.track, 3, 1, game.profile, false, false, 12345);
+            Racer racer = race.state.racers[0];
+            racer.hand = new System.Collections.Generic.List<string> { "Pit Preparation", "Accelerate 20", "Pit Preparation" };
             // A copy sits in the deck and the lock is on index 1. Playing index 0 must shift the
             // lock to 0 and remove every copy from hand, deck and discard.
-            pit.deck.Add("Pit Preparation"); pit.lockIndex = 1;
-            int energyBefore = pit.energy;
-            if (!races.Play(pit, 0) || !pit.pitPrepared || !pit.pitPreparationUsed || pit.energy != energyBefore - 1 || pit.lockIndex != 0 || System.Linq.Enumerable.Contains(pit.hand.Concat(pit.deck).Concat(pit.discard), "Pit Preparation")) throw new Exception("Pit preparation did not exhaust once per race");
-            pit.pitPrepared = false; pit.hand.Add("Pit Preparation"); energyBefore = pit.energy;
+            racer.deck.Add("Pit Preparation"); racer.lockIndex = 1;
+            int energyBefore = racer.energy;
+            if (!race.Play(racer, 0) || !racer.pitPrepared || !racer.pitPreparationUsed || racer.energy != energyBefore - 1 || racer.lockIndex != 0 || System.Linq.Enumerable.Contains(racer.hand.Concat(racer.deck).Concat(racer.discard), "Pit Preparation")) throw new Exception("Pit preparation did not exhaust once per race");
+            racer.pitPrepared = false; racer.hand.Add("Pit Preparation"); energyBefore = racer.energy;
             // After service the card is blocked. Playing it must fail without spending energy.
-            if (races.Play(pit, pit.hand.Count - 1) || pit.energy != energyBefore) throw new Exception("Pit preparation reused after service");
+            if (race.Play(racer, racer.hand.Count - 1) || racer.energy != energyBefore) throw new Exception("Pit preparation reused after service");
             // The JSON round trip stands in for a save and resume.
-            RaceSimulation resumed = new RaceSimulation(JsonUtility.FromJson<RaceSave>(JsonUtility.ToJson(races.state)));
+            RaceSimulation resumed = new RaceSimulation(JsonUtility.FromJson<RaceSave>(JsonUtility.ToJson(race.state)));
             if (!resumed.state.racers[0].pitPreparationUsed || resumed.Blocked(resumed.state.racers[0], "Pit Preparation") == "") throw new Exception("Pit preparation use lost on resume");
             RaceSimulation fresh = RaceSimulation.New(game.sim.state.track, 3, 1, game.profile, false, false, 12345);
             if (fresh.state.racers[0].pitPreparationUsed || fresh.Blocked(fresh.state.racers[0], "Pit Preparation") != "") throw new Exception("Pit preparation did not reset next race");
@@ -639,13 +639,13 @@ namespace ZenneVik.RogueRacing
         {
             game.Go("modes"); game.series = 1; game.presentation = 1; game.StartRace();
             yield return null;
-            Racer football = game.sim.state.racers[0];
-            football.off = true; football.dnf = true; football.finished = 1; football.pos = 250; football.lane = 1; football.offSide = 1;
+            Racer retired = game.sim.state.racers[0];
+            retired.off = true; retired.dnf = true; retired.finished = 1; retired.pos = 250; retired.lane = 1; retired.offSide = 1;
             game.world.previous = game.sim.state.racers.Select(r => r.Copy()).ToList();
             game.world.Tick(0, false);
             // A retired car must sit 3.15 from the road centre, raised 0.05 plus 0.015, whatever
             // its lane.
-            Vector3 normalShoulder = game.sim.track.At(football.pos, 3.15f) + Vector3.up * .05f;
+            Vector3 normalShoulder = game.sim.track.At(retired.pos, 3.15f) + Vector3.up * .05f;
             if (Vector3.Distance(normalShoulder + Vector3.up * .015f, game.world.cars[0].localPosition) > .01f) throw new Exception("Retirement offset still depends on lane");
             yield return Capture("13d-retired-shoulder");
             // The others are put 30 short of the finish so the fast-forward can end the race
@@ -803,7 +803,7 @@ namespace ZenneVik.RogueRacing
             Texture riverbank = RenderSettings.skybox.GetTexture("_MainTex");
             if (riverbank == null || riverbank.width != 4096) throw new Exception("Panorama texture missing or not sized correctly");
             // A full tank is 3500. The capture below uses 1750 for half.
-            if (game.sim.state.racers.Any(r => r.fuel != 3500)) throw new Exception("Starting fuel incorrect");
+            if (game.sim.state.racers.Any(r => r.fuel != RaceSimulation.FuelCapacity)) throw new Exception("Starting fuel incorrect");
             yield return Capture("01-riverbank-cockpit");
 
             RRWheelScreen wheel = game.world.cockpitWheel;
@@ -880,7 +880,7 @@ namespace ZenneVik.RogueRacing
             checks.Add("Pit camera " + phase + " sampled continuously; maximum frame turn " + maxTurn.ToString("F1") + " degrees");
         }
 
-        System.Collections.IEnumerator VerifyRelease023(RRGame game)
+        System.Collections.IEnumerator VerifyRelease(RRGame game)
         {
             if (Application.version != "0.1.13" || Application.productName != "Rogue Racing Unity") throw new Exception("Incorrect public release identity");
             game.profile.name = "Casey Morgan";
@@ -1011,7 +1011,7 @@ namespace ZenneVik.RogueRacing
             yield return Capture("29b-cockpit-fuel-half");
             player.fuel = 250;
             yield return Capture("29c-cockpit-fuel-low");
-            player.fuel = 3500;
+            player.fuel = RaceSimulation.FuelCapacity;
             for (int i = 0; i < 1000 && !game.sim.Complete; i++) { foreach (var r in game.sim.state.racers) game.sim.PlanAI(r); game.sim.Step(.5f, false); if (i % 20 == 0) yield return null; }
             if (!game.sim.Complete || game.sim.state.telemetry.Count < 5) throw new Exception("Debrief race did not record a complete history");
             game.raceRecorded = true;
@@ -1277,9 +1277,9 @@ namespace ZenneVik.RogueRacing
             career.race = 1;
             var player = System.Linq.Enumerable.First(career.drivers, d => d.id == game.profile.id);
             player.points = 10;
-            int gripBefore = career.teams[player.team].straight;
+            int straightBefore = career.teams[player.team].straight;
             // Developing must cost exactly one point and raise the team's straight value by one.
-            if (!CareerRules.Develop(career, player, "straight") || player.points != 9 || career.teams[player.team].straight != gripBefore + 1) throw new Exception("Development blocked between ordinary races");
+            if (!CareerRules.Develop(career, player, "straight") || player.points != 9 || career.teams[player.team].straight != straightBefore + 1) throw new Exception("Development blocked between ordinary races");
 
             game.trackId = 3;
             game.StartRace();
@@ -1385,10 +1385,10 @@ namespace ZenneVik.RogueRacing
         /// x and y are on a 1000-wide grid scaled by the bounds width. With a width of 500, x=244
         /// maps 122 right of the left edge.
         /// </summary>
-        static Vector2 CleanWheelPoint(float x, float y, ref RRRuntimeVerifier.CleanWheelHit bounds) => bounds.bounds.position + new Vector2(x, y) * (bounds.bounds.width / 1000);
+        static Vector2 CleanWheelPoint(float x, float y, ref CleanWheelHit hit) => hit.bounds.position + new Vector2(x, y) * (hit.bounds.width / 1000);
         struct CleanWheelHit { public Rect bounds; }
         struct PanoramaHit { public Rect bounds; }
-        static Vector2 PanoramaPoint(float x, float y, ref PanoramaHit bounds) => bounds.bounds.position + new Vector2(x, y) * bounds.bounds.width / 1000;
+        static Vector2 PanoramaPoint(float x, float y, ref PanoramaHit hit) => hit.bounds.position + new Vector2(x, y) * hit.bounds.width / 1000;
         internal static Vector2 ReferenceToScreen(Vector2 point)
         {
             // The 1920×1080 layout is scaled to fit and centred. On 2560×1080 the scale is 1 and
@@ -1401,15 +1401,15 @@ namespace ZenneVik.RogueRacing
 
         System.Collections.IEnumerator VerifyCleanWheel(RRGame game)
         {
-            int[] counts = { 1, 3 };
-            for (int i = 0; i < counts.Length; i++)
+            int[] views = { 1, 3 };
+            for (int i = 0; i < views.Length; i++)
             {
-                int cards = counts[i];
+                int view = views[i];
                 game.Go("modes");
                 game.series = 3;
-                // The presentation value is the card count here: 1 uses the cockpit wheel and 3
+                // The presentation value is the view: 1 uses the cockpit wheel and 3
                 // the HUD wheel.
-                game.presentation = cards;
+                game.presentation = view;
                 game.trackId = 3;
                 game.StartRace();
                 yield return null;
@@ -1417,24 +1417,24 @@ namespace ZenneVik.RogueRacing
                 player.hand = new System.Collections.Generic.List<string> { "Accelerate 20", "Brake 20", "Grip", "Charge 1", "Boost" };
                 player.energy = 5;
                 game.realRunning = false;
-                yield return Capture("18-clean-wheel-" + cards);
-                RRWheelScreen wheel = cards == 1 ? game.world.cockpitWheel : game.world.hudWheel;
-                var f = new CleanWheelHit { bounds = wheel.CleanBounds };
-                wheel.CleanClick(CleanWheelPoint(244, 286, ref f), 0);
+                yield return Capture("18-clean-wheel-" + view);
+                RRWheelScreen wheel = view == 1 ? game.world.cockpitWheel : game.world.hudWheel;
+                var hit = new CleanWheelHit { bounds = wheel.CleanBounds };
+                wheel.CleanClick(CleanWheelPoint(244, 286, ref hit), 0);
                 if (game.selectedCard != 0) throw new Exception("New visible first card does not select");
-                yield return Capture("18a-clean-raised-" + cards);
-                wheel.CleanClick(CleanWheelPoint(244, 286, ref f), 1);
+                yield return Capture("18a-clean-raised-" + view);
+                wheel.CleanClick(CleanWheelPoint(244, 286, ref hit), 1);
                 if (player.lockIndex != 0) throw new Exception("Raised card right-click lock failed");
                 // A click at (10,10) is outside the wheel and must lower the raised card.
                 wheel.CleanClick(new Vector2(10, 10), 0);
                 if (game.selectedCard != -1) throw new Exception("Raised card cancel failed");
-                wheel.CleanClick(CleanWheelPoint(244, 286, ref f), 0);
-                wheel.CleanClick(CleanWheelPoint(244, 286, ref f), 0);
+                wheel.CleanClick(CleanWheelPoint(244, 286, ref hit), 0);
+                wheel.CleanClick(CleanWheelPoint(244, 286, ref hit), 0);
                 if (player.hand.Count != 4) throw new Exception("New card double-click failed");
-                wheel.CleanClick(CleanWheelPoint(900, 264, ref f), 0);
+                wheel.CleanClick(CleanWheelPoint(900, 264, ref hit), 0);
                 if (!player.pitArmed) throw new Exception("New PIT hit target failed");
-                yield return Capture("18b-clean-pit-glow-" + cards);
-                wheel.CleanClick(CleanWheelPoint(100, 264, ref f), 0);
+                yield return Capture("18b-clean-pit-glow-" + view);
+                wheel.CleanClick(CleanWheelPoint(100, 264, ref hit), 0);
                 if (player.refreshTurn != game.sim.state.turn) throw new Exception("New REFRESH hit target failed");
                 float startPosition = player.pos;
                 Rect pedal = wheel.PedalBounds;
