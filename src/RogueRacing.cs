@@ -344,12 +344,12 @@ namespace ZenneVik.RogueRacing
             // Card layout is authored on a 118×190 grid and scaled independently on each axis to
             // the given rect.
             float sx = rect.width / 118f, sy = rect.height / 190f;
-            Rect R(float x, float y, float w, float m) => new Rect(rect.x + x * sx, rect.y + y * sy, w * sx, m * sy);
-            void TextAt(float x, float y, float w, float m, string text, int size, Color ink) =>
-                Txt(R(x, y, w, m), text, Mathf.Max(8,Mathf.RoundToInt(size * Mathf.Min(sx,sy))), ink);
-            void Edge(float x, float y, float w, float o, Color ink) => Solid(R(x, y, w, o), ink);
+            Rect R(float x, float y, float w, float height) => new Rect(rect.x + x * sx, rect.y + y * sy, w * sx, height * sy);
+            void TextAt(float x, float y, float w, float height, string text, int size, Color ink) =>
+                Txt(R(x, y, w, height), text, Mathf.Max(8,Mathf.RoundToInt(size * Mathf.Min(sx,sy))), ink);
+            void Edge(float x, float y, float w, float height, Color ink) => Solid(R(x, y, w, height), ink);
             Round(R(0, 0, 118, 190), new Color(.12f, .17f, .19f)); Round(R(1, 1, 116, 188), new Color(.68f, .73f, .74f));
-            for (int y = 3; y < 188; y += 3) { float h = .64f + .025f * Mathf.Sin(y * .43f); Edge(3, y, 112, 1, new Color(h, h + .035f, h + .045f)); }
+            for (int y = 3; y < 188; y += 3) { float shade = .64f + .025f * Mathf.Sin(y * .43f); Edge(3, y, 112, 1, new Color(shade, shade + .035f, shade + .045f)); }
             Round(R(3, 3, 112, 184), new Color(.025f, .055f, .065f)); Round(R(5, 5, 108, 180), new Color(.012f, .026f, .035f));
             Edge(11, 34, 1, 122, new Color(.08f, .45f, .55f)); Edge(106, 34, 1, 122, new Color(.08f, .45f, .55f));
             foreach (float x in new[] { 5f, 113f }) foreach (float y in new[] { 5f, 185f })
