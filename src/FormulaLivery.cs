@@ -35,9 +35,8 @@ public sealed class FormulaLivery : MonoBehaviour
                 // later calls.
                 if (pattern >= 0 && mats[i].shader.name != "ZenneVik/OwlTeamPaint")
                 {
-                    var owned = new Material(Resources.Load<Shader>("Shaders/OwlTeamPaint")) {
+                    mats[i] = new Material(Resources.Load<Shader>("Shaders/OwlTeamPaint")) {
                         name = key };
-                    mats[i] = owned;
                     // The whole array is assigned back because sharedMaterials returns a copy;
                     // editing the copy alone would not reach the renderer.
                     r.sharedMaterials = mats;

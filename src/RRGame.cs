@@ -49,7 +49,7 @@ Text(new Rect(480,800,510,30),"Drag the globe · select a destination",17,null,t
 StoryPilotControls();
 if(DeckIconButton(new Rect(470,960,130,75))){editDeck=Owner.deck.ToList();editingCareer=true;deckBack="career";Go("deck");}
 if(Button(new Rect(620,960,300,75),"CARD SHOP",true))Go("shop");
-if(RRStory.Pending(run)){if(Button(new Rect(950,960,500,75),run.race==16?"SEASON FINALE":"SPEND YOUR EVENING",true)){OpenStory();return;}}
+if(RRStory.Pending(run)){if(Button(new Rect(950,960,500,75),run.race==CareerRules.Races?"SEASON FINALE":"SPEND YOUR EVENING",true)){OpenStory();return;}}
 else if(!run.ended){if(Button(new Rect(950,960,500,75),"RACE  →",true)){StartRace(true);return;}}
 else if(run.promoted&&run.series>1){if(Button(new Rect(950,960,500,75),"PROMOTE TO R"+(run.series-1),true)){CareerRules.Promote(profile);Save();return;}}
 else if(Button(new Rect(950,960,500,75),"NEW CAREER",true)){profile.run=null;CareerRules.Begin(profile,3,null,null);Save();}}

@@ -30,15 +30,15 @@ namespace ZenneVik.RogueRacing {
             float[] offsets = { -1f, -0.5f, 0f, 0.5f, 1f };
             for (int i = 0; i < n; i++) {
                 // A 240 km/h ceiling applies wherever no corner limits the speed.
-                float t = 240f;
+                float limit = 240f;
                 foreach (float offset in offsets) {
                     // Maps cell distance into track-length space shifted by startOffset, wraps it,
                     // and scales back to lap units to compare with corner entry and exit.
                     float d = Mathf.Repeat((i + offset) * step / lap * track.length + track.length - track.startOffset, track.length) / track.length * lap;
                     foreach (CornerDef corner in track.corners)
-                        if (d >= corner.entry && d <= corner.exit) t = Mathf.Min(t, corner.max);
+                        if (d >= corner.entry && d <= corner.exit) limit = Mathf.Min(limit, corner.max);
                 }
-                squared[i] = Mathf.Pow(t / 3.6f, 2);
+                squared[i] = Mathf.Pow(limit / 3.6f, 2);
             }
             Constrain();
             // A 1-2-1 smoothing applied with Min can only lower speeds, so corner limits still

@@ -19,15 +19,15 @@ namespace ZenneVik.RogueRacing {
         public static List<Vector3> Build (Vector3 a, Vector3 b, Vector3 entryHeading, Vector3 exitHeading, Vector3 side) {
             var path = new List<Vector3>();
             Vector3 mid0 = Vector3.Lerp(a, b, 0.25f) + side, mid1 = Vector3.Lerp(a, b, 0.75f) + side;
-            Vector3 exitHeadingFlat = (b - a).normalized;
+            Vector3 chordDirection = (b - a).normalized;
             // Handle length is a twelfth of the span; a 240-unit span gives 20.
             float handle = Vector3.Distance(a, b) / 12f;
             for (int i = 0; i <= 120; i++) {
                 float u = i / 120f;
                 Vector3 p = u < 0.25f
-                    ? Curve(a, a + entryHeading * handle, mid0 - exitHeadingFlat * handle, mid0, u * 4f)
+                    ? Curve(a, a + entryHeading * handle, mid0 - chordDirection * handle, mid0, u * 4f)
                     : u > 0.75f
-                        ? Curve(mid1, mid1 + exitHeadingFlat * handle, b - exitHeading * handle, b, (u - .75f) * 4f)
+                        ? Curve(mid1, mid1 + chordDirection * handle, b - exitHeading * handle, b, (u - .75f) * 4f)
                         : Vector3.Lerp(mid0, mid1, (u - .25f) * 2f);
                 path.Add(p);
             }

@@ -73,13 +73,13 @@ namespace ZenneVik.RogueRacing
             {
                 // From race 16 only the finale step 8 is eligible, and only once all seven earlier
                 // main steps are done.
-                if(s.breakRace>=16)return e.step==8&&s.main==7;
+                if(s.breakRace>=CareerRules.Races)return e.step==8&&s.main==7;
                 int segment=Segment(s),max=segment==3?1:2;
                 // Main steps must run in order, at most two per segment (one in the last), and no
                 // further than step 2, 4, 6 or 7 by the end of segments 0 to 3.
                 return e.step==s.main+1&&e.step<=7&&s.mainSegments[segment]<max&&e.step<=new[]{2,4,6,7}[segment];
             }
-            if(s.breakRace>=16)return false;
+            if(s.breakRace>=CareerRules.Races)return false;
             if(e.thread=="friends")return e.step==s.friends+1;
             // Threads other than main, friends and rival, such as single, pass whenever not yet
             // completed.
@@ -91,7 +91,7 @@ namespace ZenneVik.RogueRacing
             // Offers are built at most once per break; any existing offer, selection or outcome
             // means the break is already prepared.
             if(s.resolved||s.offers.Count>0||s.selected!=""||s.outcome!="")return;
-            if(s.breakRace>=16)
+            if(s.breakRace>=CareerRules.Races)
             {
                 // At the season end a player who reached main step 7 is sent straight to the
                 // finale; others get only the ending summary.
@@ -121,7 +121,7 @@ namespace ZenneVik.RogueRacing
             var single=Pick(all.Where(e=>e.thread=="single").ToList());if(single!=null)chosen.Add(single);
             // Tops the offer list up to three; when no eligible scene remains, unused ambient
             // scenes fill the gap, and First throws if they run out.
-            while(chosen.Count<3){StoryScene c=Pick(all.Where(e=>!chosen.Contains(e)).ToList())??Scenes.First(e=>e.thread=="ambient"&&!chosen.Contains(e));chosen.Add(c);}
+            while(chosen.Count<3){chosen.Add(Pick(all.Where(e=>!chosen.Contains(e)).ToList())??Scenes.First(e=>e.thread=="ambient"&&!chosen.Contains(e)));}
             foreach(var e in chosen)
             {
                 var v=s.seen.FirstOrDefault(x=>x.id==e.id);
@@ -217,7 +217,7 @@ namespace ZenneVik.RogueRacing
             s.outcome=reply;
             // At the season end the ending summary is appended to the reply, since no later break
             // follows.
-            if(s.breakRace>=16){s.epilogueRead=true;s.outcome+="\n\n"+Ending(p);}
+            if(s.breakRace>=CareerRules.Races){s.epilogueRead=true;s.outcome+="\n\n"+Ending(p);}
             return true;
         }
         public static string Incident(Profile p)
@@ -248,7 +248,7 @@ namespace ZenneVik.RogueRacing
         {
             // A break cannot close while an incident is still unanswered.
             var s=Ensure(p.run);if(s.resolved||s.outcome==""||(s.incident!=""&&s.incidentReply==""))return false;
-            s.resolved=true;s.completedBreak=s.breakRace;if(s.breakRace==16)s.epilogueRead=true;return true;
+            s.resolved=true;s.completedBreak=s.breakRace;if(s.breakRace==CareerRules.Races)s.epilogueRead=true;return true;
         }
         /// <summary>Before the travel spin: closes an evening that is fully answered, so the season loop moves on.</summary>
         public static void ApplyLoop(Profile p){if(p.run!=null)Finish(p);}
@@ -291,10 +291,10 @@ namespace ZenneVik.RogueRacing
         }
         public static void Advance(RRGame game)
         {
-            var run=game.profile.run;if(RRStory.Pending(run)||run.race>=16)return;
+            var run=game.profile.run;if(RRStory.Pending(run)||run.race>=CareerRules.Races)return;
             // Race 16 marks the career ended, which sends the next story break into the season-end
             // branch.
-            run.race++;run.ended=run.race==16;
+            run.race++;run.ended=run.race==CareerRules.Races;
             // Resets the break the same way a finished race does, without running a race.
             var s=RRStory.Ensure(run);s.breakRace=run.race;s.resolved=false;s.selected=s.outcome=s.incident=s.incidentReply="";s.offers.Clear();
             game.OpenStory();

@@ -80,7 +80,7 @@ namespace ZenneVik.RogueRacing
             s.state.training=new TutorialProgress();
             // The player starts at 60 km/h and each other car 170 units further back, all with
             // plenty of fuel.
-            for(int i=0;i<s.state.racers.Count;i++){var r=s.state.racers[i];r.speed=r.targetSpeed=i==0?60:50;r.pos=-i*170;r.fuel=3500;}
+            for(int i=0;i<s.state.racers.Count;i++){var r=s.state.racers[i];r.speed=r.targetSpeed=i==0?60:50;r.pos=-i*170;r.fuel=RaceSimulation.FuelCapacity;}
             Prepare(s);return s;
         }
         public static void UpgradeSavedTraining(RaceSave state,TrackDef track)
