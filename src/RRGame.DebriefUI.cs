@@ -124,7 +124,7 @@ public partial class RRGame : MonoBehaviour {
 		// Heading change over a 50 m window around the distance; the guide shifts toward the
 		// inside of the bend, reaching the full 1 unit offset at 40 degrees or more.
 		float heading = Vector3.SignedAngle(sim.track.Tangent(distance - 25), sim.track.Tangent(distance + 25), Vector3.up);
-		float offset = -Mathf.Sign(heading) * Mathf.Clamp01(Mathf.Abs(heading) / 40f) * 1f;
+		float offset = -Mathf.Sign(heading) * Mathf.Clamp01(Mathf.Abs(heading) / 40f);
 		return sim.track.At(distance, offset);
 	}
 	/// <summary>
@@ -250,7 +250,7 @@ public partial class RRGame : MonoBehaviour {
 		// Distances inside a lap are lap-local, so the chart's horizontal origin
 		// and scale come from the lap rather than absolute race distance.
 		// Speed spans the fixed 0..260 km/h vertical scale below.
-		Func<float, float, Vector2> Point = (h, speed) => new Vector2(r.x + (h - start) / sim.track.lap * r.width, r.yMax - Mathf.Clamp(speed, 0, 260) / 260 * r.height);
+		Func<float, float, Vector2> Point = (distance, speed) => new Vector2(r.x + (distance - start) / sim.track.lap * r.width, r.yMax - Mathf.Clamp(speed, 0, 260) / 260 * r.height);
 		float end = start + sim.track.lap;
 		foreach (int speed in new[] { 0, 60, 120, 180, 240 }) {
 			float y = Point(start, speed).y; TelemetryStroke(new Vector2(r.x, y), new Vector2(r.xMax, y), new Color(.15f, .22f, .26f), 1);

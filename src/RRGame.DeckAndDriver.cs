@@ -27,9 +27,9 @@ public partial class RRGame : MonoBehaviour {
         // degrees to either side.
         if(presentation==1&&Mathf.Abs(world.look)>55f) return;
         if(presentation==1){HaloText(0,.33f,330,callout,17,Color.white);HaloText(0,.79f,230,$"{Mathf.CeilToInt(dist)} m",32,Color.white);
-            var corner=dir<0?-.26f:.26f;
+            var across=dir<0?-.26f:.26f;
             // Large speed steps, beyond 6, get smaller arrows, so a wider arrow run still fits.
-            if(!final) CornerArrows(HaloScreen(corner,.61f),dir,step,Mathf.Abs(step)>6?18:26,Mathf.Abs(step)>6?18:30,stepColor);
+            if(!final) CornerArrows(HaloScreen(across,.61f),dir,step,Mathf.Abs(step)>6?18:26,Mathf.Abs(step)>6?18:30,stepColor);
             for(int n=first;n<Mathf.Min(ranked.Count,first+3);n++){var r=ranked[n];
                 // The format shows the gap with a plus sign when the racer is ahead, a minus sign
                 // when behind, and a bare 0 when level. The player's own row shows no gap.
@@ -170,7 +170,7 @@ public partial class RRGame : MonoBehaviour {
             Text(new Rect(r.x+r.width-58,r.y+i*32,55,25),Mathf.RoundToInt(v[i]*255).ToString(),15,null,true);
         }return new Color(v[0],v[1],v[2]);}
     // One workflow for driver and car: the first livery a player sees is their first livery.
-    void UnifiedDriverUI(){
+    void CreateDriverUI(){
         // A null livery means the editor has not been set up yet. An empty editingProfile means a
         // new driver.
         if(driverLivery==null)InitDriverEdit(editingProfile==""?null:data.profiles.FirstOrDefault(p=>p.id==editingProfile));

@@ -63,14 +63,14 @@ The GO pedal resolves one turn. Cars wait while you plan your next cards.", 23);
         var source = sim.state;
         // The replay runs on a separate RaceSave holding copied racers, so driving positions from
         // replay frames never touches the finished race state in sim.
-        var viewer = new RaceSave {track=source.track,customTrack=source.customTrack,series=source.series,view=3,career=source.career,racers=source.racers.Select(r=>r.Copy()).ToList()};
-        highlightWorld = new RaceSimulation(viewer);
+        var replayState = new RaceSave {track=source.track,customTrack=source.customTrack,series=source.series,view=3,career=source.career,racers=source.racers.Select(r=>r.Copy()).ToList()};
+        highlightSim = new RaceSimulation(replayState);
         // Frame 0 is applied before world.Setup so the cars are built at their first replay
         // positions, not where the race ended.
         ApplyHighlightFrame();
-        world.Setup(highlightWorld, profile); world.PrepareReplay(); highlightCars = world.cars.ToArray(); highlightCameraClip = -1; screen="highlights"; modal=""; selectedCard=-1; DrawHighlightWorld(0);
+        world.Setup(highlightSim, profile); world.PrepareReplay(); highlightCars = world.cars.ToArray(); highlightCameraClip = -1; screen="highlights"; modal=""; selectedCard=-1; DrawHighlightWorld(0);
     }
-    public void ReturnFromHighlights() { if(screen!="highlights") return; screen="race"; world.Setup(sim,profile); world.view=presentation; modal="RACE RESULTS"; highlightWorld=null; }
+    public void ReturnFromHighlights() { if(screen!="highlights") return; screen="race"; world.Setup(sim,profile); world.view=presentation; modal="RACE RESULTS"; highlightSim=null; }
     public void TickHighlights(float dt) {
         if(Input.GetKeyDown(KeyCode.Escape)) { ReturnFromHighlights(); return; }
         if(Input.GetKeyDown(KeyCode.Space)) highlightPaused = !highlightPaused;
@@ -104,16 +104,16 @@ The GO pedal resolves one turn. Cars wait while you plan your next cards.", 23);
         var before=frames[highlightFrame]; var after=frames[next];
         // The outer frames, clamped to the list ends, feed RRReplayMotion.Sample so the motion
         // curves smoothly through before and after rather than turning sharply at each frame.
-        var beforeRails=frames[Mathf.Max(0,highlightFrame-1)];
-        var afterRails=frames[Mathf.Min(frames.Count-1,next+1)];
+        var outerBefore=frames[Mathf.Max(0,highlightFrame-1)];
+        var outerAfter=frames[Mathf.Min(frames.Count-1,next+1)];
         float amount=Mathf.InverseLerp(before.time,after.time,highlightSource);
-        for(int i=0;i<highlightWorld.state.racers.Count;i++) {
-            var racer=highlightWorld.state.racers[i];
+        for(int i=0;i<highlightSim.state.racers.Count;i++) {
+            var racer=highlightSim.state.racers[i];
             // Racers are matched to frame cars by index, so every frame must list cars in the same
             // order as racers.
             var car=before.cars[i]; var target=after.cars[i];
-            racer.pos=RRReplayMotion.Sample(beforeRails.cars[i].pos,car.pos,target.pos,afterRails.cars[i].pos,beforeRails.time,before.time,after.time,afterRails.time,highlightSource);
-            racer.lane=RRReplayMotion.Sample(ReplayLane(beforeRails.cars[i],racer),ReplayLane(car,racer),ReplayLane(target,racer),ReplayLane(afterRails.cars[i],racer),beforeRails.time,before.time,after.time,afterRails.time,highlightSource);
+            racer.pos=RRReplayMotion.Sample(outerBefore.cars[i].pos,car.pos,target.pos,outerAfter.cars[i].pos,outerBefore.time,before.time,after.time,outerAfter.time,highlightSource);
+            racer.lane=RRReplayMotion.Sample(ReplayLane(outerBefore.cars[i],racer),ReplayLane(car,racer),ReplayLane(target,racer),ReplayLane(outerAfter.cars[i],racer),outerBefore.time,before.time,after.time,outerAfter.time,highlightSource);
             // Off-track, pit and DNF flags change only when 95% of the way to the next frame, so a
             // car keeps its old state until its position has nearly arrived.
             racer.speed=Mathf.Lerp(car.speed,target.speed,amount); racer.off=amount<.95f?car.off:target.off; racer.pit=amount<.95f?car.pit:target.pit; racer.dnf=amount<.95f?car.dnf:target.dnf;
@@ -121,7 +121,7 @@ The GO pedal resolves one turn. Cars wait while you plan your next cards.", 23);
             // replay.
             racer.finished=0;
         }
-        highlightWorld.state.turn=before.turn; highlightWorld.state.clock=highlightSource;
+        highlightSim.state.turn=before.turn; highlightSim.state.clock=highlightSource;
     }
     /// <summary>
     /// Cars that are off or out are placed at ±3.15, on the side set by racer.offSide; any other
@@ -133,7 +133,7 @@ The GO pedal resolves one turn. Cars wait while you plan your next cards.", 23);
         // once per clip and keeps it while the clip plays.
         bool cut = highlightCameraClip!=highlightIndex;
         world.TickReplay(dt,cut);
-        if(cut) { broadcastCamera.Begin(sim.state,highlightWorld.state,sim.track,highlightClips[highlightIndex],highlightIndex); highlightCameraClip=highlightIndex; }
+        if(cut) { broadcastCamera.Begin(sim.state,highlightSim.state,sim.track,highlightClips[highlightIndex],highlightIndex); highlightCameraClip=highlightIndex; }
         broadcastCamera.Draw(world.cameraMain,highlightCars,dt);
     }
     private bool MomentInHighlightShot(RaceMoment moment) {
@@ -194,7 +194,7 @@ The GO pedal resolves one turn. Cars wait while you plan your next cards.", 23);
             float inset=Mathf.Abs(y-h*.5f)*.43f,dist=Mathf.Min(Mathf.Min(x-inset,w-1-x-inset),Mathf.Min(y,h-1-y));
             Color c=Color.clear;
             if(dist>=0) {
-                float var=.025f*Mathf.Sin(y*.13f)+.012f*Mathf.Sin(x*.8f+y*1.3f); c=new Color(.025f+var,.055f+var,.068f+var,.96f);
+                float grain=.025f*Mathf.Sin(y*.13f)+.012f*Mathf.Sin(x*.8f+y*1.3f); c=new Color(.025f+grain,.055f+grain,.068f+grain,.96f);
                 if(dist<2) c=new Color(.65f,.73f,.76f); else if(dist<4) c=new Color(.09f,.15f,.19f);
                 if(x-inset<8||w-1-x-inset<8) c=Color.Lerp(new Color(.20f,.24f,.27f),new Color(.84f,.87f,.88f),(float)y/h);
                 if((y<3||y>h-4)&&x>20&&x<w-20) c=new Color(.12f,.72f*light,.88f*light);
@@ -234,7 +234,7 @@ The GO pedal resolves one turn. Cars wait while you plan your next cards.", 23);
     void BugShortcut() { if(IconButton(new Rect(LeftEdge,974,74,74),6,"Report a bug")) modal="REPORT BUG"; }
     bool FeatureButton(Rect r,string label,int icon) { bool b=Button(r,label,true); MenuIcon(new Rect(r.x+18,r.y+12,r.height-24,r.height-24),icon); return b; }
     public bool DeckIconButton(Rect r) { bool b=Button(r,"",true); for(int i=0;i<3;i++) Image(new Rect(r.x+r.width*.26f+i*9,r.y+10-i*2,r.height*.51f,r.height-16),"rr-card-back",ScaleMode.ScaleToFit); return b; }
-    void ApprovedTitleUI() {
+    void TitleUI() {
         Background("01-tire-worn-asphalt");
         Image(new Rect(590,165,740,360),"rr-logo",ScaleMode.ScaleToFit);
         if(FeatureButton(new Rect(590,615,740,100),"ENTER GARAGE",7)) Go("profiles");
@@ -244,7 +244,7 @@ The GO pedal resolves one turn. Cars wait while you plan your next cards.", 23);
         SettingsShortcut("title");
         Text(new Rect(700,1000,520,35),Version,16,null,true);
     }
-    void ApprovedInfoUI() {
+    void InfoUI() {
         Background("menu-toolwall-019");
         Image(new Rect(0,0,1920,1080),"menu-noticeboard-019",ScaleMode.StretchToFill);
         Color ink=new Color(.07f,.09f,.09f);
@@ -268,7 +268,7 @@ The GO pedal resolves one turn. Cars wait while you plan your next cards.", 23);
         if(BackButton("Back")) Go("title");
         SettingsShortcut("info");
     }
-    // Manual verifier proof: deck changes and pack pricing cannot exceed rules.
+    // Verifier check: deck changes and pack pricing cannot exceed rules.
     public void VerifyMenuLimits() {
         // Deck and career-edit state are saved here and put back below, so running the check
         // leaves the editor as it was.

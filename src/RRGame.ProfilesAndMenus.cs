@@ -24,7 +24,6 @@ else if(index==1)DisplayControls(r);
 else if(index==2){if(Button(new Rect(r.x,r.y,770,58),"CONTROLS & RACING RULES",true))modal="RULES";if(Button(new Rect(r.x,r.y+75,770,58),"REPLAY TUTORIAL",profile!=null))BeginTutorial();}
 else if(index==3){data.settings.record=GUI.Toggle(new Rect(r.x,r.y+15,770,45),data.settings.record," Record gameplay locally (optional)");data.settings.shareReports=GUI.Toggle(new Rect(r.x,r.y+75,770,45),data.settings.shareReports," Share completed play reports with ZenneVik (optional)");}
 else{Text(new Rect(r.x,r.y,850,35),"Creator tools are open during this playtest.",20);if(Button(new Rect(r.x,r.y+50,770,65),"OPEN TRACK STUDIO",true))Go("hex");}}
-void InfoUI(){ApprovedInfoUI();}
 [System.Serializable]public class Decoration{public int kind;public Vector3 position;public float angle;}[System.Serializable]public class DecorationFile{public int track;public List<Decoration> items=new List<Decoration>();}
 void DecorateUI(){Panel(new Rect(20,20,310,1030),.94f);Text(new Rect(40,45,270,60),"DECORATOR",28);
 // Index order here must match the prop names in MakeDecoration, since the saved kind is just this
@@ -63,14 +62,13 @@ bool Choice(Rect r,string label,bool selected){bool clicked=Button(r,label,true)
 /// profiles the pages are 0–2. Visible cards stay centred: two cards give left = (1920 − 850)/2 =
 /// 535.
 /// </summary>
-void ProfilesUI(){Background("menu-lounge-019");Panel(new Rect(635,10,650,70),.85f);Text(new Rect(650,20,620,45),"CHOOSE YOUR DRIVER",34,null,true);int total=data.profiles.Count;int visible=Mathf.Min(3,Mathf.Max(1,total));float width=390,gap=70,left=(1920-(visible*width+(visible-1)*gap))/2f;int start=Mathf.Clamp(Mathf.RoundToInt(scroll.x),0,Mathf.Max(0,(total-1)/3));scroll.x=start;for(int i=0;i<3;i++){int dataIndex=start*3+i;if(dataIndex>=total)break;Profile p=data.profiles[dataIndex];Rect r=new Rect(left+i*(width+gap),285,width,590);Portrait(new Rect(r.x,r.y,width,510),p);Panel(new Rect(r.x+10,r.y+516,width-20,58),.92f);Text(new Rect(r.x+20,r.y+524,width-40,40),p.name,26,Color.white,true);if(GUI.Button(r,GUIContent.none,GUIStyle.none)){pendingProfile=p;modal="DRIVER PROFILE";}}
-if(total==0)Text(new Rect(450,380,1020,180),"Create your first driver to begin racing. Choose a character and racing suit, then build your team.",30,null,true);if(total>3){if(Button(new Rect(400,820,190,50),"← PREVIOUS",start>0))scroll.x=start-1;if(Button(new Rect(1330,820,190,50),"NEXT →",(start+1)*3<total))scroll.x=start+1;}
+void ProfilesUI(){Background("menu-lounge-019");Panel(new Rect(635,10,650,70),.85f);Text(new Rect(650,20,620,45),"CHOOSE YOUR DRIVER",34,null,true);int total=data.profiles.Count;int visible=Mathf.Min(3,Mathf.Max(1,total));float width=390,gap=70,left=(1920-(visible*width+(visible-1)*gap))/2f;int page=Mathf.Clamp(Mathf.RoundToInt(scroll.x),0,Mathf.Max(0,(total-1)/3));scroll.x=page;for(int i=0;i<3;i++){int dataIndex=page*3+i;if(dataIndex>=total)break;Profile p=data.profiles[dataIndex];Rect r=new Rect(left+i*(width+gap),285,width,590);Portrait(new Rect(r.x,r.y,width,510),p);Panel(new Rect(r.x+10,r.y+516,width-20,58),.92f);Text(new Rect(r.x+20,r.y+524,width-40,40),p.name,26,Color.white,true);if(GUI.Button(r,GUIContent.none,GUIStyle.none)){pendingProfile=p;modal="DRIVER PROFILE";}}
+if(total==0)Text(new Rect(450,380,1020,180),"Create your first driver to begin racing. Choose a character and racing suit, then build your team.",30,null,true);if(total>3){if(Button(new Rect(400,820,190,50),"← PREVIOUS",page>0))scroll.x=page-1;if(Button(new Rect(1330,820,190,50),"NEXT →",(page+1)*3<total))scroll.x=page+1;}
 if(Button(new Rect(710,900,500,70),total<3?"CREATE NEW DRIVER":"3 DRIVER PROFILES",total<3)){editingProfile="";profileName="";creationModel=creationScheme=creationAccess=0;InitDriverEdit(null);Go("create-driver");}
 if(BackButton("Back"))Go("title");SettingsShortcut("profiles");}
 public void SelectDriverModel(int index){creationModel=Mathf.Clamp(index,0,3);}
 public void EditDriver(Profile person){editingProfile=person.id;profileName=person.name;creationModel=person.portrait;creationScheme=person.outfitScheme;creationAccess=person.accessMode;InitDriverEdit(person);Go("create-driver");}
 public void ConfigureDriverCreation(int model,int scheme,int access){editingProfile="";creationModel=Mathf.Clamp(model,0,3);creationScheme=Mathf.Clamp(scheme,0,3);creationAccess=Mathf.Clamp(access,0,2);InitDriverEdit(null);}
-void CreateDriverUI(){UnifiedDriverUI();}
 /// <summary>
 /// Empty names are rejected, and new drivers are capped at three. The name is trimmed and cut to 30
 /// characters. Edits keep the existing profile object found by id.

@@ -17,7 +17,7 @@ public Livery editedLivery;Texture2D displayTick;Livery driverLivery;int colorPa
 Vector2 virtualMouse,uiOffset;float sx,sy;GUIStyle panelStyle;RRCarPortrait carPortrait;bool chipHeld;Rect chipSource;Vector2 chipHotspot;RaceSimulation riskPreview;Vector2 cardChoiceScroll;
      LineRenderer trainingLine;Material trainingMaterial;
 float finishStepClock,autoFinish;public RRAudio audio;public bool ValidationMode;public System.Action<string> OnMilestone;
-RaceSimulation highlightWorld;int highlightIndex;float highlightSource,highlightElapsed;bool highlightPaused;int highlightFrame;Transform[] highlightCars;
+RaceSimulation highlightSim;int highlightIndex;float highlightSource,highlightElapsed;bool highlightPaused;int highlightFrame;Transform[] highlightCars;
 Texture2D glassNormal,glassHover,glassDown;bool editingCareer;int sceneryKind;Vector2 sceneryScroll;
 int creationModel=0,creationScheme=0,creationAccess=0;
 Profile pendingProfile;

@@ -19,16 +19,16 @@ namespace ZenneVik.RogueRacing
     public bool TutorialCanGo()
     {
         if (sim==null || !sim.state.tutorial || sim.state.training==null) return true;
-        var tutorial=sim.state.training; var a=sim.state.racers[0];
+        var tutorial=sim.state.training; var me=sim.state.racers[0];
         // A pending briefing blocks GO and reopens the modal until it is acknowledged.
         if (tutorial.briefing!="") { modal="TRAINING BRIEFING"; return false; }
         // While the car is in the pit, GO is always allowed so service can finish without a card
         // lesson blocking it.
-        if (a.pit>0) return true;
+        if (me.pit>0) return true;
         if (!tutorial.cardDone && tutorial.required!="") { activeTutorial="PLAY "+tutorial.required.ToUpperInvariant()+" FIRST · "+RRTraining.Lessons[tutorial.lesson]; return false; }
         // On the first two laps every GO arms the pit request, so the car is always brought into
         // service.
-        if (tutorial.lap<2) a.pitArmed=true; return true;
+        if (tutorial.lap<2) me.pitArmed=true; return true;
     }
     void TutorialCardPlayed(string name)
     { if (sim.state.tutorial && sim.state.training!=null && name==sim.state.training.required) sim.state.training.cardDone=true; }
@@ -39,13 +39,13 @@ namespace ZenneVik.RogueRacing
             if (trainingLine!=null) trainingLine.enabled=false;
             return;
         }
-        var tutorial=sim.state.training; var a=sim.state.racers[0];
+        var tutorial=sim.state.training; var me=sim.state.racers[0];
         if (tutorial.briefing!="") { modal="TRAINING BRIEFING"; realRunning=false; return; }
         if (busy) return;
-        if (a.pit==0) tutorial.waitingService=false;
+        if (me.pit==0) tutorial.waitingService=false;
         // The first pit entry on laps one and two pauses for the pit briefing; waitingService
         // keeps it from firing again until the car has left the pit and pit drops back to zero.
-        if (a.pit>0 && tutorial.lap<2 && !tutorial.waitingService) { tutorial.briefing="pit"; realRunning=false; modal="TRAINING BRIEFING"; SaveRace(); return; }
+        if (me.pit>0 && tutorial.lap<2 && !tutorial.waitingService) { tutorial.briefing="pit"; realRunning=false; modal="TRAINING BRIEFING"; SaveRace(); return; }
         // Only on the first lap: once the required card has been played and at least one turn has
         // passed since the lesson began, move to the next lesson and deal its cards.
         if (tutorial.lap==0 && tutorial.cardDone && tutorial.required!="" && sim.state.turn>tutorial.lessonTurn) { tutorial.lesson++; RRTraining.Prepare(sim); selectedCard=-1; tutorial.lessonTurn=sim.state.turn; SaveRace(); }
@@ -53,31 +53,31 @@ namespace ZenneVik.RogueRacing
         // only once.
         if (tutorial.lap==0 && tutorial.lesson>=RRTraining.Cards.Length && !tutorial.crashSeen)
         {
-            float distance; sim.track.Next(a.pos+0.01f,out distance);
+            float distance; sim.track.Next(me.pos+0.01f,out distance);
             // This race is deliberately set up so the crash cannot be avoided:
             // high entry speed, no rescue grip, visible off-track consequence.
-            if (!tutorial.crashPlanned && distance<125f && a.pit==0)
+            if (!tutorial.crashPlanned && distance<125f && me.pit==0)
             {
                 // Zero grip, 240 speed and no miracle rescue make going off track certain on the
                 // next GO.
-                tutorial.crashPlanned=true; a.grip=0; a.speed=a.targetSpeed=240f; a.miracle=false;
+                tutorial.crashPlanned=true; me.grip=0; me.speed=me.targetSpeed=240f; me.miracle=false;
                 tutorial.briefing="crash"; modal="TRAINING BRIEFING"; SaveRace(); return;
             }
-            if (a.off) { tutorial.crashSeen=true; tutorial.briefing="recovery"; modal="TRAINING BRIEFING"; SaveRace(); return; }
+            if (me.off) { tutorial.crashSeen=true; tutorial.briefing="recovery"; modal="TRAINING BRIEFING"; SaveRace(); return; }
         }
         // Recovery runs once, on the first tick after the car is back on track, and resets speed
         // to 80 so the player restarts under control.
-        if (tutorial.crashSeen && !a.off && !tutorial.recovered)
-        { tutorial.recovered=true; a.speed=a.targetSpeed=80f; RRTraining.Prepare(sim); SaveRace(); }
+        if (tutorial.crashSeen && !me.off && !tutorial.recovered)
+        { tutorial.recovered=true; me.speed=me.targetSpeed=80f; RRTraining.Prepare(sim); SaveRace(); }
         // Rearm the pit request every tick on laps one and two while on track, so a change the
         // player makes cannot cancel it.
-        if (tutorial.lap<2 && a.pit==0) a.pitArmed=true;
+        if (tutorial.lap<2 && me.pit==0) me.pitArmed=true;
         activeTutorial = tutorial.lap==0
             ? (tutorial.lesson<RRTraining.Lessons.Length
                 ? RRTraining.Lessons[tutorial.lesson]
                 : tutorial.crashPlanned && !tutorial.crashSeen
                     ? "TRAINING CRASH · Press GO to see what happens when you enter too fast without rescue grip."
-                    : a.off
+                    : me.off
                         ? "RECOVERY · Press GO once to rejoin safely."
                         : "Follow the yellow line. Your pit stop is requested. Use GO through service.")
             : tutorial.lap==1 ? "LAP 2 · Overhead view without the yellow line. Plan with the corner arrows and distance. Your next pit is requested."
@@ -89,7 +89,7 @@ namespace ZenneVik.RogueRacing
         // Rendered from the same simulation and deck state as movement, not as
         // a decorative preliminary animation, so the assisted line always tells
         // the truth and is deterministic for exact reproduction.
-        var tutorial=sim.state.training; var a=sim.state.racers[0];
+        var tutorial=sim.state.training; var me=sim.state.racers[0];
         // The line is rebuilt when it is missing or when the world root has been replaced, so it
         // never hangs from a stale scene.
         if (trainingLine==null || !trainingLine.transform.IsChildOf(world.root))
@@ -103,16 +103,16 @@ namespace ZenneVik.RogueRacing
         }
         // The line is only shown on lap one, outside the pit and while no move is being played
         // out.
-        trainingLine.enabled=tutorial.lap==0 && a.pit==0 && !busy;
+        trainingLine.enabled=tutorial.lap==0 && me.pit==0 && !busy;
         if (!trainingLine.enabled) return;
         // Rebuild the future only when its real input changes: turn, played
         // cards, pit request or car position.
-        if (trainingPreviewTurn==sim.state.turn && trainingPreviewCards==a.cardsPlayed+a.refreshTurn*37+(a.pitArmed?100000:0) && Mathf.Approximately(trainingPreviewPos,a.pos)) return;
-        trainingPreviewTurn=sim.state.turn; trainingPreviewCards=a.cardsPlayed+a.refreshTurn*37+(a.pitArmed?100000:0); trainingPreviewPos=a.pos;
+        if (trainingPreviewTurn==sim.state.turn && trainingPreviewCards==me.cardsPlayed+me.refreshTurn*37+(me.pitArmed?100000:0) && Mathf.Approximately(trainingPreviewPos,me.pos)) return;
+        trainingPreviewTurn=sim.state.turn; trainingPreviewCards=me.cardsPlayed+me.refreshTurn*37+(me.pitArmed?100000:0); trainingPreviewPos=me.pos;
         float distance=RRTraining.Preview(sim); trainingLine.positionCount=65;
         // 65 points sample the predicted distance evenly from the car's position in its own lane,
         // lifted 0.12 above the track so it is not hidden by the surface.
-        for(int i=0;i<=64;i++){float p=a.pos+distance*i/64f; trainingLine.SetPosition(i,sim.track.At(p,sim.track.Lane(p,a.lane))+Vector3.up*.12f);}
+        for(int i=0;i<=64;i++){float p=me.pos+distance*i/64f; trainingLine.SetPosition(i,sim.track.At(p,sim.track.Lane(p,me.lane))+Vector3.up*.12f);}
     }
     public void TutorialBriefingUI()
     {
@@ -150,18 +150,18 @@ namespace ZenneVik.RogueRacing
     }
     public void AcknowledgeTutorial()
     {
-        var a=sim.state.racers[0]; var tutorial=sim.state.training;
+        var me=sim.state.racers[0]; var tutorial=sim.state.training;
         if (tutorial.briefing=="pit")
         {
             // Each acknowledged pit stop advances the training lap and sets the pit exit 110 units
             // past the start of the new lap. From lap two on the automatic pit request stops.
-            tutorial.lap++; tutorial.waitingService=true; if(tutorial.lap>=2) a.pitArmed=false; a.pitExit=tutorial.lap*sim.track.lap+110f;
+            tutorial.lap++; tutorial.waitingService=true; if(tutorial.lap>=2) me.pitArmed=false; me.pitExit=tutorial.lap*sim.track.lap+110f;
             // Lap two is still overhead, but the line has gone. The final lap
             // brings the player into cockpit view.
             presentation=tutorial.lap<2?3:1; sim.state.view=presentation; world.view=presentation; world.look=0; sim.state.realTime=false; series=3; sim.state.series=series;
             // After each stop the hand is reset to a fixed basic set and speed to 80, so every lap
             // starts from a known state.
-            a.hand=new List<string>{"Accelerate 20","Brake 20","Grip","Charge 1","Fuel"}; a.speed=a.targetSpeed=80;
+            me.hand=new List<string>{"Accelerate 20","Brake 20","Grip","Charge 1","Fuel"}; me.speed=me.targetSpeed=80;
             // Clearing the required card and marking it done lets GO through without a lesson gate
             // on later laps.
             tutorial.required=""; tutorial.cardDone=true; if (trainingLine!=null) trainingLine.enabled=false;
