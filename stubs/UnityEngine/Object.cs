@@ -33,7 +33,7 @@ namespace UnityEngine
         {
             if (!o) throw new ArgumentException("The Object you want to instantiate is null.");
             if (o is GameObject go) return GameObject.CloneTree(go, parent);
-            if (o is Component c) { var g = GameObject.CloneTree(c.gameObject, parent, out var map); return map[c]; }
+            if (o is Component c) { GameObject.CloneTree(c.gameObject, parent, out var map); return map[c]; }
             var copy = o.CloneAsset(); copy.name = o.name + "(Clone)"; return copy;
         }
         internal virtual Object CloneAsset() { var c = (Object)MemberwiseClone(); c.id = ++nextId; return c; }

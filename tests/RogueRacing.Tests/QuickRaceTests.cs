@@ -4,7 +4,7 @@ using UnityEngine;
 using Xunit;
 using ZenneVik.RogueRacing;
 
-/// <summary>Issue 8: a quick race from the garage to its highlights, and the rules it rests on.</summary>
+/// <summary>A quick race from the garage to its highlights, and the rules it rests on.</summary>
 public class QuickRaceTests
 {
     /// <summary>The cockpit HUD draws its text glyph by glyph along the halo.</summary>

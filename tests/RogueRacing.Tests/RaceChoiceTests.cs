@@ -5,7 +5,7 @@ using UnityEngine;
 using Xunit;
 using ZenneVik.RogueRacing;
 
-/// <summary>Issue 8: card choices during a race, conceding, and picking turns in the debrief.</summary>
+/// <summary>Card choices during a race, conceding, and picking turns in the debrief.</summary>
 public class RaceChoiceTests
 {
     static PlayerSession Race()
